@@ -37,6 +37,7 @@ public class AutoList : MonoBehaviour
     }
     public void checkamounts()
     {
+        changelists();
     }
 
 

@@ -12,41 +12,44 @@ public partial class Core : MonoBehaviour
     public int excNUM = -1;
     public string referral = "/?bonus=REFERRAL_CODE";
     private int countLimit = 20;
-    private float MAX_TIME = 900f;
+    private float e = 900f;
     
-    private float MIN_PROFIT = 0.5f;
-    private string BASECURR = "usd";
+    private float f = 0.5f;
+    private string h = "usd";
     private float maxBuyAmount = 10f;
-    private string[] restricted_buys = new string[] { "btc", "eth", "doge","waves"};
+    private string[] mainCoins = new string[] { "btc", "eth", "doge","waves"};
     private Dictionary<string, int> STARTED_COUNT = new Dictionary<string, int>();
     public Dictionary<string, float> balances = new Dictionary<string, float>();
     public Dictionary<string, float> Reserves = new Dictionary<string, float>();
     public List<string> User_TradeList = new List<string>();
     public List<string> TradeList = new List<string>();
-    private Dictionary<string, float> PRICES_ASK = new Dictionary<string, float>();
-    private Dictionary<string, float> PRICES_TRADE = new Dictionary<string, float>();
-    private Dictionary<string, float> PRICES_BID = new Dictionary<string, float>();
-    private Dictionary<string, float[]> INFO_JSON = new Dictionary<string, float[]>();
-    private List<string> balances_keys = new List<string>();
+    private Dictionary<string, float> baseRates = new Dictionary<string, float>();
+    private Dictionary<string, float> storedValues = new Dictionary<string, float>();
+    private Dictionary<string, float> u_pair_pure = new Dictionary<string, float>();
+    private Dictionary<string, float[]> minimumOrder = new Dictionary<string, float[]>();
+    private List<string> invalidCoins = new List<string>();
     public List<string> banList = new List<string>();
     private string reservesList = "";
     private List<string> Log = new List<string>();
     private float Version=1.9f;
     private bool go = true;
 
-    private Dictionary<string, bool> SuccessfulPair = new Dictionary<string, bool>();
+    private Dictionary<string, bool> done = new Dictionary<string, bool>();
     private Dictionary<string, float[]> MIN_MODIFIERS = new Dictionary<string, float[]>();
-    private float CurrencyMultiplier = 1.125f;
+    private float ascensionCAMultipler = 1.125f;
+    private Text versiontext;
+    public Toggle import_trades;
+    private bool downloaded_fresh = false;
 
     /// <summary>
     /// Copies the keys first, because the loop removes items from balances_keys while walking the
     /// copy.
     /// </summary>
-    private void old()
+    private void RemoveList()
     {
         Debug.Log("removing currency...");
         List<string> tmp = new List<string>();
-        foreach(string s in balances_keys)
+        foreach(string s in invalidCoins)
         {
             tmp.Add(s);
         }
@@ -96,7 +99,7 @@ public partial class Core : MonoBehaviour
             Debug.Log(" banList add " + tmp2);
             lefttext.text = "Removed Currency:" + tmp2 + "\n" + lefttext.text;
 
-            balances_keys.Remove(tmp2);
+            invalidCoins.Remove(tmp2);
             Debug.Log("removed:" + tmp2 + " currency key");
         }
     }
@@ -121,7 +124,7 @@ public partial class Core : MonoBehaviour
             }
             PlayerPrefs.SetString("reservesList", reservesList);
             Debug.Log("Reserves removed "+a+" from:"+b);
-            Add_to_Log("Reserves Removed "+a, false);
+            LogTrade("Reserves Removed "+a, false);
             lefttext.text = "Reserves removed "+a+"\n" + lefttext.text;
         } else
         {
@@ -146,6 +149,9 @@ public partial class Core : MonoBehaviour
 
     private IEnumerator Start()
     {
+        // Start advances excNUM once before anything else runs, and initializeVariables advances
+        // it again at the end of loading.
+        switch_exchangeURI();
         maxTimer = GameObject.Find("InputField_MAXTIMER");
         autolist = GameObject.Find("AutoList").GetComponent<AutoList>();
         righttext = GameObject.Find("RightTextBox").GetComponent<Text>();
@@ -180,11 +186,26 @@ public partial class Core : MonoBehaviour
         BlockROM.gameObject.SetActive(false);
         comp_drop = GameObject.Find("Dropdown_CompCurrency").GetComponent<Dropdown>();
         // Order matters: wallets and the restart chain load first, then the minimum limits, then
-        // the ban list restrictions, and only then the asynchronous order check.
+        // the ban list restrictions, and only then the asynchronous order check. The wallets wait
+        // one frame, for initializeVariables to load the saved API key and secret.
+        yield return null;
         yield return StartCoroutine(Get_PrimaryWallets());
         yield return StartCoroutine(get_minInfo(downloaded_fresh));
         yield return StartCoroutine(ApplyRestrictionsToBanList());
-        AsyncActiveOrders();
+        StartCoroutine(ActiveOrders());
+    }
+
+    // Main coins are quote currencies only, so they are never traded as coins themselves.
+    private IEnumerator ApplyRestrictionsToBanList()
+    {
+        foreach (string coin in mainCoins)
+        {
+            if (!banList.Contains(coin))
+            {
+                banList.Add(coin);
+            }
+        }
+        yield break;
     }
 
     private IEnumerator HidePopup(float t)
@@ -215,9 +236,9 @@ public partial class Core : MonoBehaviour
         }
 
         // Resets the timer before the long wallet and list downloads.
-        d = 0f;
+        saleTimer = 0f;
         lefttext.text = "Retrieving Wallets...\n" + lefttext.text;
-        yield return StartCoroutine(getWalletInfo());
+        yield return StartCoroutine(retrieveBalances());
         // The two-second pauses space out consecutive exchange requests.
         yield return new WaitForSeconds(2f);
         lefttext.text = "Retrieving Auto Trade Lists...\n" + lefttext.text;
@@ -266,9 +287,9 @@ public partial class Core : MonoBehaviour
             float[] modifier = new float[] { min_price, max_price, min_amount, min_total };
             // The first definition of a pair wins, so duplicate pairs later in the text are
             // ignored.
-            if (!INFO_JSON.ContainsKey(Currency))
+            if (!minimumOrder.ContainsKey(Currency))
             {
-                INFO_JSON.Add(Currency, modifier);
+                minimumOrder.Add(Currency, modifier);
             }
 
         }
@@ -323,8 +344,8 @@ public partial class Core : MonoBehaviour
         // remaining steps. Everything after this line runs synchronously within the current frame
         // only.
         StopAllCoroutines();
-        Check_for_Finished_Orders();
-        d = 0f;
+        StartCoroutine(Check_for_Finished_Orders());
+        saleTimer = 0f;
         StartProgram();
     }
 
@@ -333,17 +354,17 @@ public partial class Core : MonoBehaviour
         string[] param = new string[] { "method", "order_id" };
         string[] val = new string[] { "CancelOrder", t };
 
-        StartCoroutine(MAPI_POST(param, val));
+        StartCoroutine(APICALL(param, val));
         // This status is written as soon as the request starts, before any response arrives.
         righttext.text = "Order " + t + "canceled \n" + righttext.text;
     }
 
     public void SortFunds(string returned)
     {
-        StartCoroutine(SortFundsRoutine(returned));
+        StartCoroutine(set_wids(returned));
     }
 
-    string cm(string a, string[] b)
+    string StripAll(string a, string[] b)
     {
         foreach (string i in b)
         {
@@ -360,9 +381,9 @@ public partial class Core : MonoBehaviour
         float convsell = 0;
         // Both sides are converted to BASECURR at ask prices. A currency missing from PRICES_ASK
         // throws KeyNotFoundException.
-        if (c != BASECURR)
+        if (c != h)
         {
-            convbuy = totalBuy * PRICES_ASK[c];
+            convbuy = totalBuy * baseRates[c];
         }
         else
         {
@@ -372,9 +393,9 @@ public partial class Core : MonoBehaviour
         // 100 becomes 100.2 and sell 101 becomes 100.798, giving about 0.593% profit.
         convbuy += convbuy * 0.002f;
 
-        if (b != BASECURR)
+        if (b != h)
         {
-            convsell = totalSell * PRICES_ASK[b];
+            convsell = totalSell * baseRates[b];
         }
         else
         {
@@ -392,11 +413,11 @@ public partial class Core : MonoBehaviour
         return tot;
     }
 
-    private void Add_to_Log(string s, bool b)
+    private void LogTrade(string s, bool b)
     {
         // Passing true also resets the timer d.
         if (b)
-            d = 0f;
+            saleTimer = 0f;
         Log.Add(s + " " + DateTime.Now);
     }
 
@@ -409,11 +430,11 @@ public partial class Core : MonoBehaviour
             // "all" for both pair and type, with a count of 1000, requests every open order in one
             // call.
             string[] val = new string[] { "OrderList", "1000", "all", "all" };
-            yield return StartCoroutine(MAPI_POST(param, val));
+            yield return StartCoroutine(APICALL(param, val));
         }
     }
 
-    private string FormatDecimals(string a)
+    private string ExpandExponent(string a)
     {
         float value = float.Parse(a);
         // The '#' pattern keeps up to eight decimals and drops trailing zeros. Zero formats as an
@@ -449,7 +470,7 @@ public partial class Core : MonoBehaviour
         // Trimmed so stray spaces do not cause a lookup miss.
         newCurrency = newCurrency.Trim();
         removeReserves(newCurrency, "Force_remove_Res");
-        Add_to_Log("Force Removed " + newCurrency + " from Reserves", false);
+        LogTrade("Force Removed " + newCurrency + " from Reserves", false);
     }
 
     private void addReserves(string newCurrency, string valueCurr, string valueAmount)
@@ -465,22 +486,22 @@ public partial class Core : MonoBehaviour
         // without a value.
         if (valueCurr != "new" && valueAmount != "new")
         {
-            if (valueCurr == BASECURR)
+            if (valueCurr == h)
             {
                 placeholder = float.Parse(valueAmount);
             }
             else
             {
-                if (PRICES_ASK.ContainsKey(valueCurr))
+                if (baseRates.ContainsKey(valueCurr))
                 {
                     // Converts the amount into BASECURR at the current ask price. For example, 2
                     // units at an ask of 1.5 store 3.
-                    placeholder = float.Parse(valueAmount) * PRICES_ASK[valueCurr];
+                    placeholder = float.Parse(valueAmount) * baseRates[valueCurr];
                 } else
                 {
                     lefttext.text = valueCurr + " does not have a value, try again\n" + lefttext.text;
                     audiosource.PlayOneShot(errorSFX);
-                    Add_to_Log(valueCurr + " does not have a value, Add To Reserves Failed", false);
+                    LogTrade(valueCurr + " does not have a value, Add To Reserves Failed", false);
                     return;
                 }
             }
@@ -494,14 +515,14 @@ public partial class Core : MonoBehaviour
             {
                 lefttext.text = newCurrency + " Updated to reserves\n" + lefttext.text;
                 Reserves[newCurrency] = placeholder;
-                Add_to_Log("Updated " + newCurrency + " to reserves", false);
+                LogTrade("Updated " + newCurrency + " to reserves", false);
             }
         }
         else
         {
             lefttext.text = newCurrency + " Added to reserves\n" + lefttext.text;
             Reserves.Add(newCurrency, placeholder);
-            Add_to_Log("Added " + newCurrency + " to reserves", false);
+            LogTrade("Added " + newCurrency + " to reserves", false);
         }
         // Appends instead of rebuilding, so updating an existing coin leaves an older
         // "coin,value;" entry earlier in the string. On reload, Get_PrimaryWallets keeps the first

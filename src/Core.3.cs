@@ -10,6 +10,18 @@ using UnityEngine.UI;
 
 public partial class Core : MonoBehaviour
 {
+    private bool checkingPairs = false;
+    private bool get_b = false;
+    private float baseprofit;
+    private bool begintrading = false;
+
+    // The update channel: the version check, then the remote content.
+    IEnumerator update_channeling(bool fresh)
+    {
+        yield return StartCoroutine(CheckVersion());
+        yield return StartCoroutine(CheckUpdate());
+    }
+
     IEnumerator CheckPairs(List<string> List)
     {
         // FindProfits waits on this flag before building the next list.
@@ -49,7 +61,7 @@ public partial class Core : MonoBehaviour
         {
             // Queries are spaced 2 seconds apart rather than sent in a burst.
             yield return new WaitForSeconds(2f);
-            var coroutine = new CoroutineWithData(this, GetPrices(query, 67));
+            var coroutine = new CoroutineWithData(this, Get_CurrencyValues(query, 67));
             yield return coroutine.coroutine;
             string text = coroutine.result as string;
             Debug.Log(text);
@@ -98,22 +110,22 @@ public partial class Core : MonoBehaviour
 
         foreach (string u in mainCoins)
         {
-            if(u != baseCoin)
+            if(u != h)
             {
-                qlist.Add(u + "_" + baseCoin);
+                qlist.Add(u + "_" + h);
             }
         }
-        if(begintrading && time > 0 && autotradeTick)
+        if(begintrading && saleTimer > 0 && autotradeTick)
         {
             int rand = UnityEngine.Random.Range(0, u_pair.Count);
 
             // A remote pair is picked at random each tick. Only pairs whose done flag is false are
             // acted on.
-            U_KEY = u_pair.ElementAt(rand).Key.ToString();
-            if (!done[U_KEY])
+            cryptoascensionmode = u_pair.ElementAt(rand).Key.ToString();
+            if (!done[cryptoascensionmode])
             {
-                Debug.Log("U_KEY: " + U_KEY);
-                string U_coin = U_KEY.Split('_')[0];
+                Debug.Log("U_KEY: " + cryptoascensionmode);
+                string U_coin = cryptoascensionmode.Split('_')[0];
                 if (!TradeList.Contains(U_coin))
                 {
                     // The first entry is rotated out so TradeList keeps its size. This line throws
@@ -123,10 +135,10 @@ public partial class Core : MonoBehaviour
                     TradeList.Add(U_coin);
                     // Both sides use the same pair, in the same "buy/sell" key form that Trade
                     // receives.
-                    string traditem = U_KEY + "/" + U_KEY;
+                    string traditem = cryptoascensionmode + "/" + cryptoascensionmode;
                     // This turns the ratio into a percent gain, so 1.05 gives 5. It is the
                     // priority this forced trade gets when sorted.
-                    float currency = autotradeRatio * 100f - 100f;
+                    float currency = ascensionCAMultipler * 100f - 100f;
                     EnforceTrades.Add(traditem,currency);
 
                 }
@@ -146,7 +158,7 @@ public partial class Core : MonoBehaviour
             }
         }
         lefttext.text = "downloading values\n" + lefttext.text;
-        var coroutine = new CoroutineWithData(this, GetPrices(qlist, 67));
+        var coroutine = new CoroutineWithData(this, Get_CurrencyValues(qlist, 67));
         
         yield return coroutine.coroutine;
         
@@ -169,7 +181,7 @@ public partial class Core : MonoBehaviour
         }
         else if(text.ToLower().Contains("error"))
         {
-            StartCoroutine(Restart());//restart
+            StartCoroutine(Start_reset_extorder());//restart
             yield break;
         }
 
@@ -215,7 +227,7 @@ public partial class Core : MonoBehaviour
                 {
                     baseRates.Add(item, currency);
                 }
-                lefttext.text = item + " = " + currency + " " + baseCoin + "\n" + lefttext.text;
+                lefttext.text = item + " = " + currency + " " + h + "\n" + lefttext.text;
             }
 
             
@@ -284,7 +296,7 @@ public partial class Core : MonoBehaviour
 
                             string s1 = parsed1[1];
                             string s2 = parsed2[1];
-                            if (parsed1[1] != baseCoin)
+                            if (parsed1[1] != h)
                             {
                                 // Quotes not in base coin are multiplied by the rate gathered
                                 // above. That rate must be in baseRates, or the lookup throws.
@@ -295,7 +307,7 @@ public partial class Core : MonoBehaviour
                                 value1 = kvp.Value;
                             }
 
-                            if (parsed2[1] != baseCoin)
+                            if (parsed2[1] != h)
                             {
                                 value2 = pair.Value * baseRates[s2];
                             }
@@ -303,13 +315,13 @@ public partial class Core : MonoBehaviour
                             {
                                 value2 = pair.Value;
                             }
-                            if(u_pair_value.ContainsKey(pair.Key))
+                            if(storedValues.ContainsKey(pair.Key))
                             {
-                                u_pair_value[pair.Key] = value2;
+                                storedValues[pair.Key] = value2;
                             }
                             else
                             {
-                                u_pair_value.Add(pair.Key, value2);
+                                storedValues.Add(pair.Key, value2);
                             }
                             if(u_pair_pure.ContainsKey(pair.Key)) {
                                 u_pair_pure[pair.Key] = pair.Value;
@@ -353,7 +365,7 @@ public partial class Core : MonoBehaviour
                                         // adds 2, or 6 once it reaches minprofit / 1.425. With
                                         // minprofit = 2.85 that cut is 2%. A gap at or above
                                         // minprofit gets another 6 below, so 12 in all.
-                                        if (profit >= (minprofit / 1.425f))
+                                        if (profit >= (f / 1.425f))
                                         {
                                             old += 6;
                                         }
@@ -376,7 +388,7 @@ public partial class Core : MonoBehaviour
                                     }
                                 }
 
-                                if (profit >= minprofit)
+                                if (profit >= f)
                                 {
                                     if (autolist.profitCount.ContainsKey(cs))
                                     {
@@ -435,21 +447,21 @@ public partial class Core : MonoBehaviour
         
         righttext.text = "Start Reserves\n" + righttext.text;
         Debug.Log("Start Reserves");
-        var coroutine3 = new CoroutineWithData(this, Reserves());
+        var coroutine3 = new CoroutineWithData(this, sellreserves());
         yield return coroutine3.coroutine;
 
         righttext.text = "End Reserves\n" + righttext.text;
         Debug.Log("End Reserves");
         
         // Once saletimer passes lasttrade, a restart replaces the normal next cycle.
-        if(saletimer > lasttrade) {
+        if(saleTimer > e) {
             Debug.Log("saletimer Restart");
-            StartCoroutine(Restart());
+            StartCoroutine(Start_reset_extorder());
             yield break;
         }
 
-        if(timer >= Timeout) {
-            ResetSession();
+        if(_drawcount >= countLimit) {
+            switch_exchangeURI();
         }
 
 
@@ -462,7 +474,7 @@ public partial class Core : MonoBehaviour
 
         yield return new WaitForSeconds(2.0f);
         autolist.NewList();
-        StartCoroutine(buy());
+        StartCoroutine(FindProfits());
 
         
 
@@ -471,7 +483,7 @@ public partial class Core : MonoBehaviour
     IEnumerator CheckUpdate()
     {
         Debug.Log("Checking for Updates");
-        var coroutine = new CoroutineWithData(this, ReadUrl("https://updates.example/updater/currex/readcontent.php"));
+        var coroutine = new CoroutineWithData(this, HTTP_request("https://updates.example/updater/currex/readcontent.php"));
         yield return coroutine.coroutine;
 
         string text = coroutine.result as string;
@@ -558,7 +570,7 @@ public partial class Core : MonoBehaviour
     IEnumerator CheckVersion()
     {
 
-        var coroutine = new CoroutineWithData(this, ReadUrl("https://updates.example/updater/currex/syncversion.php"));
+        var coroutine = new CoroutineWithData(this, HTTP_request("https://updates.example/updater/currex/syncversion.php"));
         yield return coroutine.coroutine;
         string version = coroutine.result as string;
         Debug.Log("Sync Version: " + version);
@@ -573,7 +585,7 @@ public partial class Core : MonoBehaviour
             Application.Quit();
         }
         // The remote version must be numeric text, or float.Parse throws.
-        if (currentVersion < float.Parse(version))
+        if (Version < float.Parse(version))
         {
             Debug.Log("out of date");
             lefttext.text = "THIS VERSION IS OUT OF DATE. PLEASE DOWNLOAD NEW VERSION";
@@ -585,7 +597,7 @@ public partial class Core : MonoBehaviour
 
             Application.Quit();
         }
-        if (float.Parse(version) <= currentVersion)
+        if (float.Parse(version) <= Version)
         {
             lefttext.text = "Version Up to Date" + "\n" + lefttext.text;
         }

@@ -9,6 +9,11 @@ using System;
 
 public partial class Core : MonoBehaviour
 {
+    private string cryptoascensionmode;
+    private bool cryptoascensionmodeenabled;
+    private Dictionary<string, float[]> u_pair = new Dictionary<string, float[]>();
+    private Dictionary<string, int> errorbalances = new Dictionary<string, int>();
+
     /// <summary>
     /// Coroutine that walks every entry in trades and, for each coin, buys on one pair and sells on
     /// the other. Each trade string has the form "coin_quote/x_base": the part before the slash
@@ -16,7 +21,7 @@ public partial class Core : MonoBehaviour
     /// currency. Any failed check skips to the next trade with continue, so one bad pair never
     /// stops the loop.
     /// </summary>
-    IEnumerator CheckForTrades() {
+    IEnumerator Trade(List<string> trades) {
         righttext.text = "Starting Trades / Deals: " + trades.Count + "\n" + righttext.text;
         Debug.Log("Starting Trades / Deals: " + trades.Count);
         // yield return null only waits a frame and does not end the coroutine. The for loop below
@@ -73,7 +78,7 @@ public partial class Core : MonoBehaviour
 
                 // One depth request returns both books, joined by "-", in the form
                 // coin_quote-coin_base.
-                CoroutineWithData getdepth = new CoroutineWithData(this, getDepth(exchangeURIs[excNUM] + @"/api/3/depth/" + tradingpair_left + "_" + tradingpair_right + "-" + tradingpair_left + "_" + base_right));
+                CoroutineWithData getdepth = new CoroutineWithData(this, HTTP_request(exchangeURIs[excNUM] + @"/api/3/depth/" + tradingpair_left + "_" + tradingpair_right + "-" + tradingpair_left + "_" + base_right));
                 yield return getdepth.coroutine;
 
                 string depthresult = getdepth.result as string;
@@ -126,7 +131,7 @@ public partial class Core : MonoBehaviour
                     minimumOrder.Add(tradingpair_left + "_" + tradingpair_right, minordervalues);
                     // The refresh runs after the placeholder is added, so the key exists whether
                     // or not getMinimumOrders replaces it.
-                    CoroutineWithData getminimumorders = new CoroutineWithData(this, getMinimumOrders(true));
+                    CoroutineWithData getminimumorders = new CoroutineWithData(this, get_minInfo(true));
                     yield return getminimumorders.coroutine;
                 }
 
@@ -144,7 +149,7 @@ public partial class Core : MonoBehaviour
                         minordervalues = new float[] {0f,0f,0f,0.0001f};
                     }
                     minimumOrder.Add(tradingpair_left + "_" + base_right, minordervalues);
-                    CoroutineWithData getminimumorders = new CoroutineWithData(this, getMinimumOrders(true));
+                    CoroutineWithData getminimumorders = new CoroutineWithData(this, get_minInfo(true));
                     yield return getminimumorders.coroutine;
                 }
 
@@ -240,7 +245,7 @@ public partial class Core : MonoBehaviour
                 // applies.
                 if(cryptoascensionmodeenabled)
                 {
-                    rateBuyOrder = (ascensionPricesArray[cryptoascensionmode][0]*ascensionCAMultipler).ToString();
+                    rateBuyOrder = (u_pair[cryptoascensionmode][0]*ascensionCAMultipler).ToString();
                     highestBidDownQTY = 1e19f;
                 }
                 // Despite its name, rateSellOrder holds the sell quantity from here on, and
@@ -303,7 +308,7 @@ public partial class Core : MonoBehaviour
                                 // The entry is added before the ascension range check, so an ask
                                 // above the range stays in bidsUP with rate and qty of 0.
                                 bidsUP.Add(_bidsDOWN2[h], new float[2]);
-                                if(cryptoascensionmodeenabled && float.Parse(_onebid[0]) > ascensionPricesArray[cryptoascensionmode][ascensionPricesArray[cryptoascensionmode].Length-1])
+                                if(cryptoascensionmodeenabled && float.Parse(_onebid[0]) > u_pair[cryptoascensionmode][u_pair[cryptoascensionmode].Length-1])
                                 {
                                     checkpricepoint = true;
                                 }
@@ -315,7 +320,7 @@ public partial class Core : MonoBehaviour
                                     sortBuyTotalRate += float.Parse(_onebid[0]) * float.Parse(_onebid[1]);
                                     sortBuyTotalQTY += float.Parse(_onebid[1]);
 
-                                    if(cryptoascensionmodeenabled && bidsUP[_bidsDOWN2[h]][0] < ascensionPricesArray[cryptoascensionmode][0])
+                                    if(cryptoascensionmodeenabled && bidsUP[_bidsDOWN2[h]][0] < u_pair[cryptoascensionmode][0])
                                     {
                                         continue;
                                     }
@@ -328,7 +333,7 @@ public partial class Core : MonoBehaviour
                                     {
                                         righttext.text = sortBuyTotalQTY + " " + tradingpair_left + " isn't enough to sell, roll over to next bid\n" + righttext.text;
                                     }
-                                    else if (!cryptoascensionmodeenabled || ascensionPricesArray[cryptoascensionmode].Contains(float.Parse(_onebid[0])))
+                                    else if (!cryptoascensionmodeenabled || u_pair[cryptoascensionmode].Contains(float.Parse(_onebid[0])))
                                     {
                                         checkpricepoint = true;
                                     }
@@ -372,14 +377,14 @@ public partial class Core : MonoBehaviour
                 // by that currency's rate in bases, and the result is capped by the available
                 // balance.
                 float maxbase = maxBuyAmount;
-                if(tradingpair_right != exchangebase)
+                if(tradingpair_right != h)
                 {
-                    if(!bases.ContainsKey(tradingpair_right))
+                    if(!baseRates.ContainsKey(tradingpair_right))
                     {
                         Debug.Log("!bases.ContainsKey("+tradingpair_right+")");
                         continue;
                     }
-                    float converton = bases[tradingpair_right];
+                    float converton = baseRates[tradingpair_right];
                     maxbase = maxBuyAmount / converton;
                     Debug.Log("Converted maxBuyAmount " + maxbase + " " + tradingpair_right);
                 }
@@ -467,7 +472,7 @@ public partial class Core : MonoBehaviour
                 {
                     Debug.Log("rateBuyOrder: "+rateBuyOrder);
                     rateBuyOrder = "0";
-                    float[] _ascensionPricesArray = ascensionPricesArray[cryptoascensionmode];
+                    float[] _ascensionPricesArray = u_pair[cryptoascensionmode];
                     for(int a = 0; a < _ascensionPricesArray.Length; a++)
                     {
                         if(_ascensionPricesArray[a] == sortbaseLowestRate && a+1 < _ascensionPricesArray.Length)
@@ -559,7 +564,7 @@ public partial class Core : MonoBehaviour
                 }
 
                 //calculate estimated profit:
-                float profitPerc = CalculateProfit(tradingpair_right, base_right, sortBuyTotalRate, highestBidDownRate);
+                float profitPerc = calcProfit(tradingpair_right, base_right, sortBuyTotalRate, highestBidDownRate);
                 if(profitPerc == Mathf.NegativeInfinity)
                 {
                     lefttext.text = "INCREASE MAX BUY AMOUNT\n" + lefttext.text;
@@ -572,7 +577,7 @@ public partial class Core : MonoBehaviour
                     }
                     righttext.text = "CANCELED TRADE, your max buy amount is too low\n" + righttext.text; continue;
                 }
-                if(profitPerc < minimumProfit)
+                if(profitPerc < f)
                 {
                     if(autolist.profitCount.ContainsKey(tradingpair_left))
                     {
@@ -592,7 +597,7 @@ public partial class Core : MonoBehaviour
                     if(profitPerc > 0.61f && transfersTick.isOn)
                     {
                         Debug.Log("!balances.Contains["+tradingpair_right+"], attemp transfer");
-                        CoroutineWithData getbalanceEXT1 = new CoroutineWithData(this, GetBalance("", tradingpair_right, sortBuyTotalRate));
+                        CoroutineWithData getbalanceEXT1 = new CoroutineWithData(this, Transfer("", tradingpair_right, sortBuyTotalRate));
                         yield return getbalanceEXT1.coroutine;
                         if(!(float.Parse(getbalanceEXT1.result as string) >= sortBuyTotalRate))
                         {
@@ -640,7 +645,7 @@ public partial class Core : MonoBehaviour
                     if(profitPerc > 0.61f && transfersTick.isOn)
                     {
                         Debug.Log("balances["+ tradingpair_right +"]  < totalspend, attemp transfer");
-                        CoroutineWithData getbalanceEXT1 = new CoroutineWithData(this, GetBalance("", tradingpair_right, sortBuyTotalRate));
+                        CoroutineWithData getbalanceEXT1 = new CoroutineWithData(this, Transfer("", tradingpair_right, sortBuyTotalRate));
                         yield return getbalanceEXT1.coroutine;
                         if(float.Parse(getbalanceEXT1.result as string) < sortBuyTotalRate)
                         {
@@ -684,10 +689,10 @@ public partial class Core : MonoBehaviour
                 // it always skips the trade.
                 if(cryptoascensionmodeenabled)
                 {
-                    if(float.Parse(bestrateBuyOrder2) < ascensionPricesArray[cryptoascensionmode][0] || float.Parse(bestrateBuyOrder2) > ascensionPricesArray[cryptoascensionmode][ascensionPricesArray[cryptoascensionmode].Length-1])
+                    if(float.Parse(bestrateBuyOrder2) < u_pair[cryptoascensionmode][0] || float.Parse(bestrateBuyOrder2) > u_pair[cryptoascensionmode][u_pair[cryptoascensionmode].Length-1])
                     {
                         Debug.Log("rate ("+ bestrateBuyOrder2 + ") is not within range");
-                        if(float.Parse(bestrateBuyOrder2) < ascensionPricesArray[cryptoascensionmode][0])
+                        if(float.Parse(bestrateBuyOrder2) < u_pair[cryptoascensionmode][0])
                         {
                             if(sortBuyTotalRate < balances[tradingpair_right])
                             {
@@ -710,7 +715,7 @@ public partial class Core : MonoBehaviour
                                         continue;
                                     }
                                     Debug.Log("total spend > balances["+tradingpair_right+"], attempting transfer");
-                                    CoroutineWithData getbalanceEXT2 = new CoroutineWithData(this, GetBalance("", tradingpair_right, sortBuyTotalRate));
+                                    CoroutineWithData getbalanceEXT2 = new CoroutineWithData(this, Transfer("", tradingpair_right, sortBuyTotalRate));
                                     yield return getbalanceEXT2.coroutine;
                                     if(float.Parse(getbalanceEXT2.result as string) < sortBuyTotalRate)
                                     {
@@ -753,7 +758,7 @@ public partial class Core : MonoBehaviour
                     continue; } else { totalexecuted_buy_qty = 0f; totalexecuted_buy_ONLYqty = 0f; }
 
                     string[] __param2 = new string[] { "Trade", tradingpair_left + "_" + tradingpair_right, "buy", value_d.Value[0].ToString(), value_d.Value[1].ToString()};
-                    CoroutineWithData getposttrade = new CoroutineWithData(this, PostTrade(__method2, __param2));
+                    CoroutineWithData getposttrade = new CoroutineWithData(this, APICALL(__method2, __param2));
                     yield return getposttrade.coroutine;
 
                     string _error = getposttrade.result as string;
@@ -791,7 +796,7 @@ public partial class Core : MonoBehaviour
                         righttext.text = "Wait For Order: " + _orderid + "\n" + righttext.text;
                         // CheckOrderID waits for the order, and its result is parsed as the
                         // quantity that was filled.
-                        CoroutineWithData getbuycheckerfordebug = new CoroutineWithData(this, CheckOrderID(_orderid));
+                        CoroutineWithData getbuycheckerfordebug = new CoroutineWithData(this, timerSellReserves(_orderid));
                         yield return getbuycheckerfordebug.coroutine;
                         string _tryagain = getbuycheckerfordebug.result as string;
 
@@ -813,7 +818,7 @@ public partial class Core : MonoBehaviour
                                 righttext.text = "No Success, Add To Reserves\n" + righttext.text;
                                 // If a partly filled buy reports nothing executed, the coin is
                                 // recorded in reserves at that level's rate.
-                                send_to_reserves(tradingpair_left, tradingpair_right, value_d.Value[0].ToString());
+                                addReserves(tradingpair_left, tradingpair_right, value_d.Value[0].ToString());
                                 LogTrade("Failed to Buy "+ tradingpair_left + "_" + tradingpair_right + " for " + value_d.Value[0] + " Added " + (value_d.Value[1]-float.Parse(_tryagain))+ " to Reserves", false);
                                 audiosource.PlayOneShot(errorSFX);
                                 continue;
@@ -876,7 +881,7 @@ public partial class Core : MonoBehaviour
                 string[] __method = new string[] { "method", "pair", "type", "rate", "amount" };
 
                 string[] __param = new string[] { "Trade", tradingpair_left + "_" + base_right, "sell", rateBuyOrder, rateSellOrder };
-                CoroutineWithData getsellresult = new CoroutineWithData(this, PostTrade(__method, __param));
+                CoroutineWithData getsellresult = new CoroutineWithData(this, APICALL(__method, __param));
                 yield return getsellresult.coroutine;
 
                 string _sellresult = getsellresult.result as string;
@@ -887,7 +892,7 @@ public partial class Core : MonoBehaviour
                 if (_sellresult.ToLower().Contains("error"))
                 {
                     LogTrade("Failed to Sell "+ rateSellOrder + " " + tradingpair_left + "_" + base_right, false);
-                    send_to_reserves(tradingpair_left, tradingpair_right, bestrateBuyOrder2);
+                    addReserves(tradingpair_left, tradingpair_right, bestrateBuyOrder2);
                     righttext.text = "ERROR:\n" + _sellresult + "\n" + righttext.text;
                     audiosource.PlayOneShot(errorSFX);
                 }
@@ -895,7 +900,7 @@ public partial class Core : MonoBehaviour
                 {
                     if (cryptoascensionmodeenabled)
                     {
-                        ascensionModesSold[cryptoascensionmode] = true;
+                        done[cryptoascensionmode] = true;
                     }
                     if (_sellresult.Contains("funds:"))
                     {
@@ -921,7 +926,7 @@ public partial class Core : MonoBehaviour
                     {
                         string _sellorderid = _splittedsellstring[3];
                         _sellorderid = _sellorderid.Replace("order_id:", "");
-                        CoroutineWithData getsellchecker = new CoroutineWithData(this, CheckOrderID(_sellorderid));
+                        CoroutineWithData getsellchecker = new CoroutineWithData(this, timerSellReserves(_sellorderid));
                         yield return getsellchecker.coroutine;
                         string _soldqty = getsellchecker.result as string;
                         righttext.text = "result: " + _soldqty + "\n" + righttext.text;
@@ -938,7 +943,7 @@ public partial class Core : MonoBehaviour
                         if (_unsoldqty > 0f)
                         {
                             righttext.text = "Add To Reserves: " + _unsoldqty + "\n" + righttext.text;
-                            send_to_reserves(tradingpair_left, tradingpair_right, bestrateBuyOrder2);
+                            addReserves(tradingpair_left, tradingpair_right, bestrateBuyOrder2);
                             if (_soldqty == "0")
                             {
                                 audiosource.PlayOneShot(errorSFX);
@@ -967,7 +972,7 @@ public partial class Core : MonoBehaviour
                 if(fullcircleTick.isOn && !cryptoascensionmodeenabled && profit_transfer_amount > 0f)
                 {
                     Debug.Log("Full Circle Transfer");
-                    CoroutineWithData getbalanceEXT3 = new CoroutineWithData(this, GetBalance(base_right, tradingpair_right, profit_transfer_amount));
+                    CoroutineWithData getbalanceEXT3 = new CoroutineWithData(this, Transfer(base_right, tradingpair_right, profit_transfer_amount));
                     yield return getbalanceEXT3.coroutine;
                 }
 

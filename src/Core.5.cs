@@ -10,6 +10,9 @@ using UnityEngine.SceneManagement;
 
 public partial class Core : MonoBehaviour
 {
+	private Dictionary<string, float[]> orderPairs = new Dictionary<string, float[]>();
+	private Dictionary<string, bool> pairHasOrders = new Dictionary<string, bool>();
+
 	/// <summary>
 	/// Coroutine that trades cur_return into cur_wanted. Every exit yields a string: "0" when
 	/// nothing was traded or the request failed, otherwise the received amount. An empty cur_return
@@ -19,7 +22,7 @@ public partial class Core : MonoBehaviour
 	{
 		// && binds tighter than ||, so this reads (BlockROM and romActive) or BlockAllTrades; the
 		// same test gates every dummy exit below.
-		if (BlockROM.isOn && romActive || BlockAllTrades.isOn)
+		if (BlockROM.isOn && cryptoascensionmodeenabled || BlockAllTrades.isOn)
 		{
 			righttext.text = "Attempting to Dummy Transfer " + cur_return + " to " + cur_wanted + " x " + amount + "\n" + righttext.text;
 		}
@@ -52,7 +55,7 @@ public partial class Core : MonoBehaviour
 			}
 		}
 		lefttext.text = "downloading values\n" + lefttext.text;
-		CoroutineWithData download = new CoroutineWithData(this, GetTickers(tradepairs, 67));
+		CoroutineWithData download = new CoroutineWithData(this, Get_CurrencyValues(tradepairs, 67));
 		yield return download.coroutine;
 		string l = download.result as string;
 		// Braces are removed so the later split on ';' and ',' sees only "pair,rate0,rate1"
@@ -78,13 +81,13 @@ public partial class Core : MonoBehaviour
 		// Ordered by descending currencyValues, so the first entry added to higher_currencies is
 		// the source used when cur_return is empty. Insertion order of a Dictionary is relied on
 		// by ElementAt(0) below.
-		foreach (KeyValuePair<string, float> entry in currencyValues.OrderBy(a => -a.Value))
+		foreach (KeyValuePair<string, float> entry in baseRates.OrderBy(a => -a.Value))
 		{
 			float value = 0;
 
-			if (balances.ContainsKey(entry.Key) && currencyValues.ContainsKey(entry.Key))
+			if (balances.ContainsKey(entry.Key) && baseRates.ContainsKey(entry.Key))
 			{
-				value = balances[entry.Key] * currencyValues[entry.Key];
+				value = balances[entry.Key] * baseRates[entry.Key];
 
 				if (entry.Key != cur_wanted)
 				{
@@ -112,7 +115,7 @@ public partial class Core : MonoBehaviour
 		{
 
 			//Attempt to buy wanted currency from heaviest currency
-			if (BlockROM.isOn && romActive|| BlockAllTrades.isOn)
+			if (BlockROM.isOn && cryptoascensionmodeenabled|| BlockAllTrades.isOn)
 			{
 				righttext.text = "Attempting to DUmmy Transfer " + cur_return_full + " to " + amount + " " + cur_wanted + "\n" + righttext.text;
 			}
@@ -120,17 +123,17 @@ public partial class Core : MonoBehaviour
 			{
 				righttext.text = "Attempting to Transfer " + cur_return_full + " to " + amount + " " + cur_wanted + "\n" + righttext.text;
 			}
-			if (pairInfo.ContainsKey(cur_return_full+"_"+ cur_wanted))
+			if (minimumOrder.ContainsKey(cur_return_full+"_"+ cur_wanted))
 			{
 				string s = cur_return_full+"_"+cur_wanted;
 				// Index 3 of pairInfo is used as the minimum order size for the pair; it stays 0
 				// when the pair is unknown.
-				cur_return_amount = pairInfo[s][3];
+				cur_return_amount = minimumOrder[s][3];
 			}
-			if (pairInfo.ContainsKey(cur_wanted + "_" + cur_return_full))
+			if (minimumOrder.ContainsKey(cur_wanted + "_" + cur_return_full))
 			{
 				string s = cur_wanted+"_"+cur_return_full;
-				cur_wanted_amount = pairInfo[s][3];
+				cur_wanted_amount = minimumOrder[s][3];
 			}
 			
 			if (!blacklist.Contains(cur_wanted + "_" + cur_return_full) && balances.ContainsKey(cur_return_full))
@@ -158,7 +161,7 @@ public partial class Core : MonoBehaviour
 				righttext.text = "Attempting to buy "+amount+" "+cur_wanted+" from " + cur_return_full+"\n"+ righttext.text;
 				Debug.Log("Attempting to buy " + amount + " " + cur_wanted + " from " + cur_return_full+" at rate "+ qty_rate+" = "+(amount * qty_rate));
 				post_data = new string[] { "Trade",cur_wanted + "_" + cur_return_full, "buy", qty_rate.ToString(), amount.ToString() };
-				if (BlockROM.isOn && romActive|| BlockAllTrades.isOn)
+				if (BlockROM.isOn && cryptoascensionmodeenabled|| BlockAllTrades.isOn)
 				{
 					righttext.text = "Dummy transfer (buy) "+cur_wanted + "_" + cur_return_full+" "+amount+" qty at rate "+qty_rate+"\n"+righttext.text;
 					yield return "0";yield break;
@@ -184,7 +187,7 @@ public partial class Core : MonoBehaviour
 				righttext.text = "Attempting to sell " + cur_return_full + " to " + amount + " " + cur_wanted + "\n" + righttext.text;
 				Debug.Log("Attempting to sell " + cur_return_full + " to " + amount + " " + cur_wanted+" at rate "+ qty_rate + " = " + (amount * qty_rate));
 				post_data = new string[] { "Trade",cur_return_full + "_" + cur_wanted, "sell", qty_rate.ToString(), amount.ToString() };
-				if (BlockROM.isOn && romActive|| BlockAllTrades.isOn)
+				if (BlockROM.isOn && cryptoascensionmodeenabled|| BlockAllTrades.isOn)
 				{
 					righttext.text = "Dummy transfer (sell) "+cur_return_full + "_" + cur_wanted+" "+amount+" qty at rate "+qty_rate+"\n"+righttext.text;
 					yield return "0";yield break;
@@ -198,7 +201,7 @@ public partial class Core : MonoBehaviour
 			{
 				if (!rates.ContainsKey(cur_return + "_" + cur_wanted)) { yield return "0"; yield break; }
 				post_data = new string[] { "Trade",cur_return + "_" + cur_wanted, "sell", rates[cur_return + "_" + cur_wanted][0].ToString(), amount.ToString() };
-				if (BlockROM.isOn && romActive|| BlockAllTrades.isOn)
+				if (BlockROM.isOn && cryptoascensionmodeenabled|| BlockAllTrades.isOn)
 				{
 					righttext.text = "Dummy transfer (sell) "+cur_return + "_" + cur_wanted+" "+amount+" qty at rate "+rates[cur_return + "_" + cur_wanted][0].ToString()+"\n"+righttext.text;
 					yield return "0";yield break;
@@ -212,7 +215,7 @@ public partial class Core : MonoBehaviour
 				amount /= rates[cur_wanted + "_" + cur_return][0];
 				amount -= amount * 0.002f;
 				post_data = new string[] { "Trade",cur_wanted + "_" + cur_return, "buy", rates[cur_wanted + "_" + cur_return][1].ToString(), amount.ToString() };
-				if (BlockROM.isOn && romActive|| BlockAllTrades.isOn)
+				if (BlockROM.isOn && cryptoascensionmodeenabled|| BlockAllTrades.isOn)
 				{
 					righttext.text = "Dummy transfer (buy) " + cur_wanted + "_" + cur_return + " " + amount + " qty at rate " + rates[cur_wanted + "_" + cur_return][1].ToString() + "\n" + righttext.text;
 					yield return "0";yield break;
@@ -222,7 +225,7 @@ public partial class Core : MonoBehaviour
 
 		//do transaction
 		string[] d = new string[] { "method", "pair", "type", "rate", "amount" };
-		CoroutineWithData trade = new CoroutineWithData(this, Authenticate(d, post_data));
+		CoroutineWithData trade = new CoroutineWithData(this, APICALL(d, post_data));
 		yield return trade.coroutine;
 		string data = trade.result as string;
 		// An error reply is shown with the requested amount and reported as "0".
@@ -259,7 +262,7 @@ public partial class Core : MonoBehaviour
 		{
 			string oid = status[3];
 			oid = StripAll(oid, new string[] { ":", "order_id" });
-			CoroutineWithData cancel = new CoroutineWithData(this, Cancel_Orders(oid));
+			CoroutineWithData cancel = new CoroutineWithData(this, timerSellReserves(oid));
 			yield return cancel.coroutine;
 			r_amount = float.Parse(cancel.result as string);
 		}
@@ -271,7 +274,7 @@ public partial class Core : MonoBehaviour
 	/// For each pair flagged with orders, queries the open orders and clears the flag when the
 	/// reply is just "success:1", meaning there are none.
 	/// </summary>
-	public IEnumerator ActiveOrders()
+	public IEnumerator Check_for_Finished_Orders()
 	{
 		Debug.Log("ActiveOrders...");
 		string[] p = new string[] { "method", "pair" };
@@ -290,7 +293,7 @@ public partial class Core : MonoBehaviour
 			{
 				Debug.Log("Searching: " + entry.Key);
 				string[] post_data = new string[] { "ActiveOrders", entry.Key.ToString() };
-				CoroutineWithData request = new CoroutineWithData(this, Authenticate(p, post_data));
+				CoroutineWithData request = new CoroutineWithData(this, APICALL(p, post_data));
 				yield return request.coroutine;
 				string result = request.result as string;
 				result = StripAll(result, new string[] { "{", "}", "\"" });

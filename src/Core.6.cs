@@ -10,6 +10,8 @@ using Facebook.Unity;
 
 
 public partial class Core : MonoBehaviour{
+	private bool popupCheck = true;
+
 	/// <summary>
 	/// Sells each reserve coin against the compared currencies, cheapest bid first, once the net
 	/// bid beats the reserve's purchase price by more than 0.4%. Each sell waits on the order and
@@ -31,7 +33,7 @@ public partial class Core : MonoBehaviour{
 
 				Dictionary<string, float> hold = new Dictionary<string, float>();
 
-				foreach (string str in comp){
+				foreach (string str in mainCoins){
 					if (storedValues.ContainsKey(item.Key + "_" + str)){
 						float dec = storedValues[item.Key + "_" + str];
 						hold.Add(str, dec);
@@ -89,29 +91,29 @@ public partial class Core : MonoBehaviour{
 							// Index 2 of pairLimits is compared with the amount being sold, and
 							// index 3 below with the sale total. A pair missing from pairLimits or
 							// sellRates throws here and ends the whole coroutine.
-							if (float.Parse(sellAMOUNT) < pairLimits[item.Key + "_" + pair][2]){
-								righttext.text = item.Key +" amount("+ sellAMOUNT +") is less than minimum AMOUNT(" +pairLimits[item.Key + "_" + pair][2] +")\n"+righttext.text;
+							if (float.Parse(sellAMOUNT) < minimumOrder[item.Key + "_" + pair][2]){
+								righttext.text = item.Key +" amount("+ sellAMOUNT +") is less than minimum AMOUNT(" +minimumOrder[item.Key + "_" + pair][2] +")\n"+righttext.text;
 								continue;
 							}
 
-							string sellRATE = sellRates[item.Key+"_"+pair].ToString();
+							string sellRATE = u_pair_pure[item.Key+"_"+pair].ToString();
 							//subtract profit% to allow order to sell for less than profit
 							float macProfit = profitGain - (profitGain - 0.4f);
 							macProfit = macProfit / 100;
 							sellRATE = (float.Parse(sellRATE) - (float.Parse(sellRATE)*macProfit)).ToString();
 
-							float min = pairLimits[item.Key + "_" + pair][3];
+							float min = minimumOrder[item.Key + "_" + pair][3];
 							//add 0.3% to the minimum sale total
 							min = min + (min*0.003f);
 
 							// float.ToString can give exponent notation such as 1E-05; the request
 							// strings must be plain decimals.
 							if (sellRATE.Contains("E")){
-								sellRATE = fromScientific(sellRATE);
+								sellRATE = ExpandExponent(sellRATE);
 							}
 
 							if (sellAMOUNT.Contains("E")){
-								sellAMOUNT = fromScientific(sellAMOUNT);
+								sellAMOUNT = ExpandExponent(sellAMOUNT);
 							}
 
 							if (float.Parse(sellRATE) * float.Parse(sellAMOUNT) < min){
@@ -131,7 +133,7 @@ public partial class Core : MonoBehaviour{
 							string[] param = { "method", "pair", "type", "rate", "amount" };
 							string[] data = { "Trade", item.Key + "_" + pair, "sell", sellRATE, sellAMOUNT };
 
-							CoroutineWithData sellRequest = new CoroutineWithData(this, newpair(param, data));
+							CoroutineWithData sellRequest = new CoroutineWithData(this, APICALL(param, data));
 							yield return sellRequest.coroutine;
 
 							string returned = sellRequest.result as string;
@@ -157,7 +159,7 @@ public partial class Core : MonoBehaviour{
 								if (returned.Contains("error")) {
 									righttext.text = "Sell Reserves FAILED: " + returned + "\n" + righttext.text;
 									audiosource.PlayOneShot(errorSFX);
-									emailFeedback("Reserves Failed to Sell (Reserves) " + sellAMOUNT +" "+ item.Key + "_"+pair, false);
+									LogTrade("Reserves Failed to Sell (Reserves) " + sellAMOUNT +" "+ item.Key + "_"+pair, false);
 								}else{
 
 									if (returned.Contains("funds:")){
@@ -186,7 +188,7 @@ public partial class Core : MonoBehaviour{
 										righttext.text = "Reserves WaitForOrder " + order_id + "\n" + righttext.text;
 										Debug.Log("Reserves WaitForOrder " + order_id);
 
-										CoroutineWithData waitRequest = new CoroutineWithData(this, waitfororder(order_id));
+										CoroutineWithData waitRequest = new CoroutineWithData(this, timerSellReserves(order_id));
 										yield return waitRequest.coroutine;
 
 										string waitforreturned = waitRequest.result as string;
@@ -216,24 +218,24 @@ public partial class Core : MonoBehaviour{
 											righttext.text = waitforreturned + "\n" + righttext.text;
 
 											Debug.Log("Reserves Sold " + waitforreturned + " " + item.Key + "_" + pair + " for " + sellRATE +" + "+(float.Parse(sellRATE) * float.Parse(waitforreturned)) +" "+profitGain + "%");
-											emailFeedback("Reserves Sold " + waitforreturned + " " + item.Key + "_" + pair + " for " + sellRATE + " + " + (float.Parse(sellRATE) * float.Parse(waitforreturned)) + " " + profitGain + "%", true);
+											LogTrade("Reserves Sold " + waitforreturned + " " + item.Key + "_" + pair + " for " + sellRATE + " + " + (float.Parse(sellRATE) * float.Parse(waitforreturned)) + " " + profitGain + "%", true);
 
 											audiosource.PlayOneShot(cashregSFX);
 										}else if (waitforreturned == "0"){
 											Debug.Log("WaitForOrder Returned 0");
-											emailFeedback("Reserves Failed to Sell (Reserves) " + sellAMOUNT +" "+ item.Key + "_"+pair, false);
+											LogTrade("Reserves Failed to Sell (Reserves) " + sellAMOUNT +" "+ item.Key + "_"+pair, false);
 										}else if (waitforreturned == sellAMOUNT && waitforreturned != "0"){
 											righttext.text = waitforreturned + "\n" + righttext.text;
 
-											emailFeedback("Reserves Sold All " + sellAMOUNT + " " + item.Key + "_" + pair + " for " + sellRATE + " + " + (float.Parse(sellRATE) * float.Parse(waitforreturned)) + " " + profitGain + "%", true);
+											LogTrade("Reserves Sold All " + sellAMOUNT + " " + item.Key + "_" + pair + " for " + sellRATE + " + " + (float.Parse(sellRATE) * float.Parse(waitforreturned)) + " " + profitGain + "%", true);
 
 											audiosource.PlayOneShot(cashregSFX);
 
 											if (removeReservesTick.isOn){
-												removeArray.Add(item.Key);
-												deompleReserve();
+												invalidCoins.Add(item.Key);
+												RemoveList();
 											}else{
-												navisitePair(item.Key, "Sell Reserves");
+												removeReserves(item.Key, "Sell Reserves");
 											}
 										}
 
@@ -241,15 +243,15 @@ public partial class Core : MonoBehaviour{
 										righttext.text = "All Sold \n" + righttext.text;
 										Debug.Log("ALL RESERVES SOLD");
 
-										emailFeedback("Reserves Sold All " + sellAMOUNT + " " + item.Key + "_" + pair + " for " + sellRATE + " + " + (float.Parse(sellRATE) * float.Parse(sellAMOUNT)) + " " + profitGain + "%", true);
+										LogTrade("Reserves Sold All " + sellAMOUNT + " " + item.Key + "_" + pair + " for " + sellRATE + " + " + (float.Parse(sellRATE) * float.Parse(sellAMOUNT)) + " " + profitGain + "%", true);
 
 										audiosource.PlayOneShot(cashregSFX);
 
 										if (removeReservesTick.isOn){
-											removeArray.Add(item.Key);
-											deompleReserve();
+											invalidCoins.Add(item.Key);
+											RemoveList();
 										}else{
-											navisitePair(item.Key, "Sell Reserves");
+											removeReserves(item.Key, "Sell Reserves");
 										}
 									}
 								}
@@ -271,7 +273,7 @@ public partial class Core : MonoBehaviour{
 	/// Polls an order every waitcheck seconds. checkCount only rises when the remaining amount does
 	/// not change between polls. The yielded string is the amount taken as filled, or "0" on error.
 	/// </summary>
-	IEnumerator timerSellReserves(string id, bool isold, float Totaltime){
+	IEnumerator timerSellReserves(string id, bool isold = false, float Totaltime = 0f){
 		bool running = true;
 		float wtime = 1;
 		int checkCount = 0;
@@ -293,7 +295,7 @@ public partial class Core : MonoBehaviour{
 
 				Debug.Log("Canceling " + type + " Order " + id + " amount: " + foramount);
 
-				cancelpair(id);
+				cancel_order(id);
 
 				yield return foramount.ToString();
 				running = false;
@@ -306,7 +308,7 @@ public partial class Core : MonoBehaviour{
 				string[] data = { "OrderInfo", id };
 
 
-				CoroutineWithData orderRequest = new CoroutineWithData(this, newpair(param, data));
+				CoroutineWithData orderRequest = new CoroutineWithData(this, APICALL(param, data));
 				yield return orderRequest.coroutine;
 
 				string returned = orderRequest.result as string;
@@ -379,7 +381,7 @@ public partial class Core : MonoBehaviour{
 		string[] empty = { "method" };
 		string[] emptydata = { "getInfo" };
 
-		CoroutineWithData infoRequest = new CoroutineWithData(this, newpair(empty, emptydata));
+		CoroutineWithData infoRequest = new CoroutineWithData(this, APICALL(empty, emptydata));
 		yield return infoRequest.coroutine;
 
 		string returned = infoRequest.result as string;
@@ -418,7 +420,7 @@ public partial class Core : MonoBehaviour{
             string coin = parts[0];
 
             if (parts[1].Contains("E")){
-                parts[1] = fromScientific(parts[1]);
+                parts[1] = ExpandExponent(parts[1]);
             }
 
             float value = float.Parse(parts[1]);
@@ -431,7 +433,7 @@ public partial class Core : MonoBehaviour{
             if (value > 0){
                 string valueText = value.ToString();
                 if (valueText.Contains("E")){
-                    valueText = fromScientific(valueText);
+                    valueText = ExpandExponent(valueText);
                 }
 
                 //take off one unit of the last decimal place
@@ -475,7 +477,7 @@ public partial class Core : MonoBehaviour{
 
 			string itemvalue = item.Value.ToString();
 			if (itemvalue.Contains("E")){
-				itemvalue = fromScientific(itemvalue);
+				itemvalue = ExpandExponent(itemvalue);
 			}
 
             current_balances += item.Key + "=" + itemvalue + " ; ";
@@ -488,41 +490,41 @@ public partial class Core : MonoBehaviour{
             // Coins are valued at their stored rate against baseCurrency. The compared currencies
             // without such a rate fall back to baseRates below, and baseCurrency itself counts at
             // face value.
-            if (storedValues.ContainsKey(item.Key + "_"+baseCurrency))
-                balToEth += balances[item.Key] * storedValues[item.Key + "_"+baseCurrency];
+            if (storedValues.ContainsKey(item.Key + "_"+h))
+                balToEth += balances[item.Key] * storedValues[item.Key + "_"+h];
         }
-		foreach(string item in comp){
-			if(item != baseCurrency){
+		foreach(string item in mainCoins){
+			if(item != h){
 				if (balances.ContainsKey(item) && baseRates.ContainsKey(item)){
 					balToEth += balances[item] * baseRates[item];
 
 					string hold = (balances[item] * baseRates[item]).ToString();
 					if (hold.Contains("E")){
-						hold = fromScientific(hold);
+						hold = ExpandExponent(hold);
 					}
 
                     Debug.Log(item+": "+balances[item] +" * "+ baseRates[item] + " = " + hold);
                 }
             }
         }
-        if (balances.ContainsKey(baseCurrency))
-            balToEth += balances[baseCurrency];
+        if (balances.ContainsKey(h))
+            balToEth += balances[h];
 
         string tobase = balToEth.ToString();
 		if (tobase.Contains("E")){
-			tobase = fromScientific(tobase);
+			tobase = ExpandExponent(tobase);
 		}
 
-		totalbalance = float.Parse(tobase);
-		totalText.text = tobase + " "+baseCurrency;
+		_totaltotalvalue = float.Parse(tobase);
+		totalText.text = tobase + " "+h;
 
         Debug.Log("Balances: " + current_balances);
         lefttext.text = "Balances:\n" + current_balances + lefttext.text;
 
-        Debug.Log("TOTALBALANCE:" + totalbalance.ToString());
+        Debug.Log("TOTALBALANCE:" + _totaltotalvalue.ToString());
 
 		string runninglow = "";
-		foreach (string item in comp){
+		foreach (string item in mainCoins){
 			//foreach item in comp check to see if exists in your wallet
 			if (!balances.ContainsKey(item)){
 				//doesnt exist in wallet, display error

@@ -10,7 +10,8 @@ using UnityEngine.Networking;
 public partial class Core : MonoBehaviour {
 
     /// <summary>
-    /// Sends one ticker request per 12 collected balance keys, with buysell 6 (buy prices only).
+    /// Sends one ticker request per 12 collected wallet pairs (coin_comp), and one for the rest,
+    /// with buysell 6 (buy prices only).
     /// The counter and list reset after each request.
     /// </summary>
     private IEnumerator updateWallets(string comp) {
@@ -22,18 +23,19 @@ public partial class Core : MonoBehaviour {
             yield break;
         }
         int it = 0;
+        int left = balances.Count;
         List<string> list = new List<string>();
         foreach (KeyValuePair<string, float> wallet in balances) {
-            list.Add(wallet.Key);
+            list.Add(wallet.Key + "_" + comp);
             it++;
-            if (it == 12) {
-                var getwarlocked = new CoroutineWrapper(this, Get_CurrencyValues(list, 6));
+            if (--left == 0 || it == 12) {
+                var getwarlocked = new CoroutineWithData(this, Get_CurrencyValues(list, 6));
                 yield return getwarlocked.coroutine;
                 var huh = getwarlocked.result as string;
                 // Coins put in o by a "pair is off" or "invalid pair name" reply are handled once
                 // any are recorded.
-                if (o.Count >= 1) {
-                    graylist_purge();
+                if (invalidCoins.Count >= 1) {
+                    RemoveList();
                 }
                 Debug.Log(huh);
                 it = 0;
@@ -76,14 +78,14 @@ public partial class Core : MonoBehaviour {
         // remain, or the length becomes -1 and this throws.
         result = result.Substring(0, result.Length - 1);
 
-        var htreq = new CoroutineWrapper(this, HTTP_request(exchangeURIs[excNUM] + "/api/3/ticker/" + result));
+        var htreq = new CoroutineWithData(this, HTTP_request(exchangeURIs[excNUM] + "/api/3/ticker/" + result));
         yield return htreq.coroutine;
 
         var restult = htreq.result as string;
 
         if (restult != null && restult.ToLower().Contains("empty pair list")) {
-            if (!jsfs) {
-                StartCoroutine(sgdsha(list));
+            if (!checkingPairs) {
+                StartCoroutine(CheckPairs(list));
             }
             yield return "empty pair list";
             yield break;
@@ -92,16 +94,16 @@ public partial class Core : MonoBehaviour {
         Debug.Log("Get_CurrencyValues: " + restult);
 
         if (restult == null) {
-            StartCoroutine(resetconnection());
+            StartCoroutine(Start_reset_extorder());
             yield break;
         }
         if (restult.Trim() == "") {
-            StartCoroutine(resetconnection());
+            StartCoroutine(Start_reset_extorder());
             yield break;
         }
 
         if (restult.ToLower().Contains("ddos")) {
-            StartCoroutine(resetconnection());
+            StartCoroutine(Start_reset_extorder());
             yield break;
         }
 
@@ -110,8 +112,8 @@ public partial class Core : MonoBehaviour {
             // Takes the fourth ':'-separated field up to its first '_' as the coin to record in o.
             string[] aswc = restult.Split(':')[3].Split('_');
             aswc[0] = aswc[0].Trim();
-            if (!o.Contains(aswc[0])) {
-                o.Add(aswc[0]);
+            if (!invalidCoins.Contains(aswc[0])) {
+                invalidCoins.Add(aswc[0]);
             }
             yield return restult;
             yield break;
@@ -137,12 +139,12 @@ public partial class Core : MonoBehaviour {
                 string hi = stuff[6];
                 float hi2 = float.Parse(stuff[6].Split(':')[1]);
                 if (hi2.ToString().Contains("E")) {
-                    hi2 = float.Parse(numtostring(hi2.ToString()));
+                    hi2 = float.Parse(ExpandExponent(hi2.ToString()));
                 }
 
                 float hi3 = float.Parse(stuff[7].Split(':')[1]);
                 if (hi3.ToString().Contains("E")) {
-                    hi3 = float.Parse(numtostring(hi3.ToString()));
+                    hi3 = float.Parse(ExpandExponent(hi3.ToString()));
                 }
 
                 reterrs += a + ",";
@@ -186,7 +188,7 @@ public partial class Core : MonoBehaviour {
         if (ret.ToLower().Contains("error") || ret.ToLower().Contains("ddos")) {
             Debug.Log("HTTP ERROR: " + ret);
             if (ret.ToLower().Contains("empty pair list")) {
-                if (!jsfs) {
+                if (!checkingPairs) {
                     yield return ret;
                     yield break;
                 }
@@ -194,13 +196,13 @@ public partial class Core : MonoBehaviour {
 
             if (ret.ToLower().Contains("ddos") || ret.ToLower().Contains("error getting response stream") || ret.ToLower().Contains("(522)") || ret.ToLower().Contains("(504)") || ret.ToLower().Contains("(503)") || ret.ToLower().Contains("(500)")) {
                 Debug.Log("HTTP ERROR RESTART");
-                StartCoroutine(resetconnection());
+                StartCoroutine(Start_reset_extorder());
                 yield break;
             }
         }
 
         // Counts only responses that were passed on.
-        request_count++;
+        _drawcount++;
         yield return ret;
     }
 
@@ -226,12 +228,12 @@ public partial class Core : MonoBehaviour {
         }
         formData.AddField("nonce", nonce);
 
-        var result = new CoroutineWrapper(this, postthings(exchangeURIs[excNUM] + "/tapi" + referral, formData));
+        var result = new CoroutineWithData(this, postthings(exchangeURIs[excNUM] + "/tapi" + referral, formData));
         yield return result.coroutine;
 
         var huh = result.result as string;
         if (huh == null || huh.Trim() == "") {
-            StartCoroutine(resetconnection());
+            StartCoroutine(Start_reset_extorder());
             yield break;
         }
         // Case-sensitive. A "less than minimal total" reply is passed on to the caller.
@@ -306,12 +308,12 @@ public partial class Core : MonoBehaviour {
             lefttext.text = "HTTP ERROR: " + ret + "\n" + lefttext.text;
             if (ret.ToLower().Contains("ddos") || ret.ToLower().Contains("error getting response stream") || ret.ToLower().Contains("(522)") || ret.ToLower().Contains("(504)") || ret.ToLower().Contains("(503)") || ret.ToLower().Contains("(500)")) {
                 Debug.Log("HTTP ERROR RESTART");
-                StartCoroutine(resetconnection());
+                StartCoroutine(Start_reset_extorder());
                 yield break;
             }
         }
 
-        request_count++;
+        _drawcount++;
         yield return ret;
     }
 }
@@ -320,12 +322,12 @@ public partial class Core : MonoBehaviour {
 /// Runs an iterator as a coroutine and keeps its last yielded value in result. Read result after
 /// awaiting coroutine. If the last yield was a nested Coroutine, "as string" gives null.
 /// </summary>
-public class CoroutineWrapper {
+public class CoroutineWithData {
 
     public Coroutine coroutine { get; private set; }
     public object result;
     private IEnumerator target;
-    public CoroutineWrapper(MonoBehaviour owner, IEnumerator target) {
+    public CoroutineWithData(MonoBehaviour owner, IEnumerator target) {
         this.target = target;
         this.coroutine = owner.StartCoroutine(Run());
     }

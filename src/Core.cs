@@ -68,11 +68,6 @@ public partial class Core : MonoBehaviour{
     private bool isHitLimit;
     private string exc;
     int loopval;
-    void Start (){
-        // Start advances excNUM once before anything else runs, and initializeVariables advances
-        // it again at the end of loading.
-        switch_exchangeURI();
-    }
     void OnEnable(){
         StartCoroutine(DoAwake());
     }
@@ -330,7 +325,7 @@ public partial class Core : MonoBehaviour{
             timertext.text = Mathf.Round(saleTimer) + "/";
             if (saleTimer > e*1.5f){
                 Debug.Log("saleTimer > (maxTimer*1.5f)");
-                StartCoroutine(loopprices());
+                StartCoroutine(Get_PrimaryWallets());
                 return;
             }
         }
@@ -349,19 +344,19 @@ public partial class Core : MonoBehaviour{
                 saleTimer += 10;
             }
             if(Input.GetKeyDown("i")){
-                StartCoroutine(getCurrencyInfo());
+                StartCoroutine(get_minInfo(true));
             }
             if(Input.GetKeyDown("b")){
                 lefttext.text = "get_balances \n" + lefttext.text;
-                StartCoroutine(get_balances());
+                StartCoroutine(retrieveBalances());
             }
             if(Input.GetKeyDown("v")){
                 lefttext.text = "Retrieve values of each wallet in " + h + " \n" + lefttext.text;
-                StartCoroutine(getValues(h));
+                StartCoroutine(updateWallets(h));
             }
             if(Input.GetKeyDown("p")){
                 lefttext.text = "findprofits \n" + lefttext.text;
-                StartCoroutine(findprofits());
+                StartCoroutine(FindProfits());
             }
             if(Input.GetKeyDown("a")){
                 lefttext.text = "Populate Trade List \n" + lefttext.text;
@@ -380,7 +375,7 @@ public partial class Core : MonoBehaviour{
                 Debug.Log("Refill Base Currencies:");
                 // Entries are listed in ascending order of value, and each one is prepended, so
                 // the highest-valued entry ends up on top of the text.
-                foreach(KeyValuePair<string, int> entry in j.OrderBy(a => a.Value)){
+                foreach(KeyValuePair<string, int> entry in errorbalances.OrderBy(a => a.Value)){
                     Debug.Log(entry);
                     lefttext.text = entry.Key + " Priority:" + entry.Value + "\n" + lefttext.text;
                 }
@@ -388,12 +383,12 @@ public partial class Core : MonoBehaviour{
             }
             if(Input.GetKeyDown("s")){
                 lefttext.text = "starting... \n\n" + lefttext.text;
-                StartCoroutine(startProgram());
+                StartCoroutine(FindProfits());
             }
         }
     }
     public void GetBalances(){
-        StartCoroutine(get_balances());
+        StartCoroutine(retrieveBalances());
     }
     public void Display_Reserves(){
         string reserveMessage = "";
@@ -401,8 +396,8 @@ public partial class Core : MonoBehaviour{
             float resvalue = 0;
             // The price is looked up under "currency_" + h. A missing key and a zero price are
             // treated the same way, and the current value is left out.
-            if(l.ContainsKey(Res.Key + "_" + h)){
-                resvalue = l[Res.Key + "_" + h];
+            if(storedValues.ContainsKey(Res.Key + "_" + h)){
+                resvalue = storedValues[Res.Key + "_" + h];
             }
             if (resvalue != 0){
                 reserveMessage = reserveMessage + Res.Key + " " + Res.Value + " " + h + " / Current: " + resvalue + " " + h + "\n";
@@ -517,7 +512,7 @@ public partial class Core : MonoBehaviour{
         }
         lefttext.text = "starting... \n\n" + lefttext.text;
         audiosource.PlayOneShot(boopSFX);
-        StartCoroutine(startProgram());
+        StartCoroutine(FindProfits());
     }
     public void StopProgram(){
         isWorking = false;
@@ -648,7 +643,7 @@ public partial class Core : MonoBehaviour{
         }
         tutorialStage = tutorialStage + 1;
     }
-    public void openPopUp(string message, float timer){
+    public void openPopUp(string message, float timer = 0){
         // Activate Popup window.
         popup.SetActive(true);
         if(!popupText_wrap){
