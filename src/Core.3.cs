@@ -15,11 +15,12 @@ public partial class Core : MonoBehaviour
     private float baseprofit;
     private bool begintrading = false;
 
-    // The update channel: the version check, then the remote content.
+    // The update channel: the version check, then the remote content. Both run on the auto list,
+    // so that a restart's StopAllCoroutines cannot stop an out-of-date version from quitting.
     IEnumerator update_channeling(bool fresh)
     {
-        yield return StartCoroutine(CheckVersion());
-        yield return StartCoroutine(CheckUpdate());
+        yield return autolist.StartCoroutine(CheckVersion());
+        yield return autolist.StartCoroutine(CheckUpdate());
     }
 
     IEnumerator CheckPairs(List<string> List)
