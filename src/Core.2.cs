@@ -185,14 +185,15 @@ public partial class Core : MonoBehaviour
         BlockAllTrades.gameObject.SetActive(false);
         BlockROM.gameObject.SetActive(false);
         comp_drop = GameObject.Find("Dropdown_CompCurrency").GetComponent<Dropdown>();
-        // Order matters: wallets and the restart chain load first, then the minimum limits, then
-        // the ban list restrictions, and only then the asynchronous order check. The wallets wait
-        // one frame, for initializeVariables to load the saved API key and secret.
+        // Order matters: the minimum limits, then the ban list restrictions, then the order check,
+        // and the wallets and restart chain last, since the restart's StopAllCoroutines ends this
+        // coroutine too. The first step waits one frame, for initializeVariables to load the
+        // saved API key and secret.
         yield return null;
-        yield return StartCoroutine(Get_PrimaryWallets());
         yield return StartCoroutine(get_minInfo(downloaded_fresh));
         yield return StartCoroutine(ApplyRestrictionsToBanList());
-        StartCoroutine(ActiveOrders());
+        yield return StartCoroutine(ActiveOrders());
+        yield return StartCoroutine(Get_PrimaryWallets());
     }
 
     // Main coins are quote currencies only, so they are never traded as coins themselves.

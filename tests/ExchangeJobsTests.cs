@@ -109,6 +109,7 @@ public class ExchangeJobsTests
         using (var game = new Game(exchange: true))
         {
             game.Until("POPUP: You need to enter API Key");
+            game.Clear();
             game.Do("key q", "key i");
             game.Until("LeftTextBox: Minimum Purchase List Loaded");
             Assert.Contains("Downloading Minimum Purchase Total List", game.Text);
@@ -157,14 +158,14 @@ public class ExchangeJobsTests
     }
 
     [Fact]
-    public void Open_orders_are_asked_for_at_each_restart()
+    public void Open_orders_are_asked_for_at_start_up_and_at_each_restart()
     {
         using (var game = new Game(exchange: true))
         {
             StartWithSavedKey(game);
             game.Exchange.Calls.Clear();
             game.Until("RESTARTING", 20);
-            Assert.Equal(new[] { "getInfo", "OrderList" }, game.Exchange.Calls.Take(2));
+            Assert.Equal(new[] { "OrderList", "getInfo", "OrderList" }, game.Exchange.Calls.Take(3));
         }
     }
 

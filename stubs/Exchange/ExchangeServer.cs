@@ -100,17 +100,24 @@ public class ExchangeServer : IDisposable
             HttpListenerContext ctx;
             try { ctx = listener.GetContext(); }
             catch (Exception) { return; }
-            string reply;
-            using (var reader = new StreamReader(ctx.Request.InputStream))
+            try
             {
-                string body = reader.ReadToEnd();
-                lock (gate) reply = Handle(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, body,
-                    ctx.Request.Headers["Key"], ctx.Request.Headers["Sign"]);
+                string reply;
+                using (var reader = new StreamReader(ctx.Request.InputStream))
+                {
+                    string body = reader.ReadToEnd();
+                    lock (gate) reply = Handle(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, body,
+                        ctx.Request.Headers["Key"], ctx.Request.Headers["Sign"]);
+                }
+                var bytes = Encoding.UTF8.GetBytes(reply);
+                ctx.Response.ContentType = reply.StartsWith("<") ? "text/html" : "text/plain";
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
             }
-            var bytes = Encoding.UTF8.GetBytes(reply);
-            ctx.Response.ContentType = reply.StartsWith("<") ? "text/html" : "text/plain";
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            catch (Exception) when (!listener.IsListening)
+            {
+                return;
+            }
         }
     }
 
