@@ -19,13 +19,6 @@ public class ExchangeJobsTests
         game.Open();
     }
 
-    static string Log(Game game)
-    {
-        UnityEngine.Debug.Log("");
-        using (var f = new FileStream(Path.Combine(game.Dir, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            return new StreamReader(f).ReadToEnd();
-    }
-
     [Fact]
     public void Start_up_loads_the_saved_settings_fetches_wallets_builds_the_list_and_starts_trading()
     {
@@ -77,7 +70,7 @@ public class ExchangeJobsTests
             game.Do("key q", "key v");
             game.Until("Retrieving Wallet Values in usd...");
             game.Run(0.5);
-            string log = Log(game);
+            string log = game.Log;
             Assert.Contains("doge BuyOrder: 0.1price * 5000.1235qty = 500.01236 usd", log);
             Assert.Contains("waves BuyOrder: 2price * 100.5677qty = 201.1354 usd", log);
             Assert.Contains("eth BuyOrder: 1000price * 1.2345678qty = 1234.5677 usd", log);
@@ -143,7 +136,7 @@ public class ExchangeJobsTests
         {
             game.Until("LeftTextBox: Version Up to Date");
             game.Run(0.5);
-            string log = Log(game);
+            string log = game.Log;
             Assert.Contains("Added New U_pair: ltc_btc , 0.0031", log);
             Assert.Contains("Updated Existing U_pair: ltc_btc + 0.003", log);
             Assert.Contains("ltc_btc,0.003,0.0031", log);

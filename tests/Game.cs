@@ -97,6 +97,17 @@ public sealed class Game : IDisposable
         return Text.Split('\n').First(l => l.StartsWith(obj + " = ")).Substring(obj.Length + 3).TrimEnd('\r');
     }
 
+    /// <summary>The log file as written so far.</summary>
+    public string Log
+    {
+        get
+        {
+            UnityEngine.Debug.Log("");
+            using (var f = new FileStream(Path.Combine(Dir, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(f).ReadToEnd();
+        }
+    }
+
     public JsonElement Prefs => JsonDocument.Parse(File.ReadAllText(Path.Combine(Dir, "PlayerPrefs.json"))).RootElement;
 
     public void Dispose()

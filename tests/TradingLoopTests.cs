@@ -8,13 +8,6 @@ public class TradingLoopTests
 {
     const string MaxAmount = "set InputField_maxAmount 100";
 
-    static string Log(Game game)
-    {
-        UnityEngine.Debug.Log("");
-        using (var f = new FileStream(Path.Combine(game.Dir, "Player.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            return new StreamReader(f).ReadToEnd();
-    }
-
     static ExchangeServer.Order[] Orders(Game game, string pair) => game.Exchange.Orders.Where(o => o.Pair == pair).ToArray();
 
     static void Reserve(Game game, decimal ltc, string price, bool remove)
@@ -131,20 +124,20 @@ public class TradingLoopTests
         {
             ExchangeJobsTests.StartWithSavedKey(game, "set InputField_MAXTIMER 20", "click Core.setTimer");
             game.Until("starting...", 20);
-            Assert.True(Player.RunUntil(() => Log(game).Contains("saletimer Restart"), 60));
+            Assert.True(Player.RunUntil(() => game.Log.Contains("saletimer Restart"), 60));
             game.Until("timertext: 20/");
-            var hosts = Log(game).Split('\n').Where(l => l.StartsWith("HTTP_request: https://www.")).Select(l => l.Split('/')[2]).ToList();
+            var hosts = game.Log.Split('\n').Where(l => l.StartsWith("HTTP_request: https://www.")).Select(l => l.Split('/')[2]).ToList();
             Assert.Contains("www.yobit.net", hosts);
             Assert.Contains("www.yobit.io", hosts);
             Assert.DoesNotContain("www.yobitex.net", hosts);
-            int passes = Log(game).Split("begin findprofits").Length - 1;
+            int passes = game.Log.Split("begin findprofits").Length - 1;
             Assert.True(passes >= 5, passes.ToString());
 
             game.Do("click Core.StopProgram");
             Assert.Contains("stopping...", game.Text);
-            int stopped = Log(game).Split("begin findprofits").Length;
+            int stopped = game.Log.Split("begin findprofits").Length;
             game.Run(20);
-            Assert.Equal(stopped, Log(game).Split("begin findprofits").Length);
+            Assert.Equal(stopped, game.Log.Split("begin findprofits").Length);
         }
     }
 
@@ -240,8 +233,8 @@ public class TradingLoopTests
             var sell = Orders(game, "trx_btc")[1];
             Assert.Equal(("buy", 0.00000401m, 1), (buy.Type, buy.Rate, buy.Status));
             Assert.Equal(("sell", 0.0000042m, 0, buy.StartAmount), (sell.Type, sell.Rate, sell.Status, sell.StartAmount));
-            int passes = Log(game).Split("begin findprofits").Length;
-            Assert.True(Player.RunUntil(() => Log(game).Split("begin findprofits").Length > passes + 3, 40));
+            int passes = game.Log.Split("begin findprofits").Length;
+            Assert.True(Player.RunUntil(() => game.Log.Split("begin findprofits").Length > passes + 3, 40));
             Assert.Equal(2, Orders(game, "trx_btc").Length);
         }
     }
