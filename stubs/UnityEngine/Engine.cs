@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         public static float timeScale = 1f;
         public static float deltaTime => Player.deltaTime;
-        public static float time => (float)Player.gameTime;
     }
 
     public static class Input

@@ -81,7 +81,6 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new List<Transform>();
         public Transform parent { get; private set; }
-        public int childCount => children.Count;
 
         public void SetParent(Transform p)
         {
