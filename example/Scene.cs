@@ -51,7 +51,7 @@ public static class Scene
         var update = Make("Button_UpdatePC");
         var link = update.AddComponent<ObjEventHandler>();
         link.action = ObjEventHandler.ActionKind.Link;
-        link.HttpLink = "http://www.studio.example/Apps/MarginBot/";
+        link.HttpLink = "http://www.studio.example/Apps/";
         var audio = Make<AudioSource>("Audio");
 
         var autolist = Make<AutoList>("AutoList");

@@ -370,6 +370,9 @@ public partial class Core : MonoBehaviour{
                 lefttext.text = "show user trade List \n" + lefttext.text;
                 autolist.ShowUserList();
             }
+            if(Input.GetKeyDown("c")){
+                StartCoroutine(CheckPairs(TradeList));
+            }
             if(Input.GetKeyDown("r")){
                 lefttext.text = "\nWanted Base Currencies:\n" + lefttext.text;
                 Debug.Log("Refill Base Currencies:");

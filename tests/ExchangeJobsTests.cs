@@ -12,7 +12,7 @@ public class ExchangeJobsTests
     public const string Key = "set InputField_APIKEY LOCALKEY01", Secret = "set InputField_APISECRET localsecret0123456789";
 
     /// <summary>A first run saves the key and secret; then the program starts again with them.</summary>
-    public static void StartWithSavedKey(Game game, params string[] firstRun)
+    internal static void StartWithSavedKey(Game game, params string[] firstRun)
     {
         game.Until("POPUP: You need to enter API Key");
         game.Do(new[] { Key, Secret, "click Core.StartProgram" }.Concat(firstRun).Concat(new[] { "quit" }).ToArray());

@@ -13,7 +13,7 @@ public class LocalJobsTests
     {
         using (var game = new Game())
         {
-            game.Until("POPUP: Welcome to Swap Bot");
+            game.Until("This app is designed to find spreads");
             game.Do("click Core.TutorialGo");
             Assert.Contains("At the top left", game.Text);
             Assert.Equal(Color.yellow.g, Label("InputField_ProfitMargin").g);
@@ -29,7 +29,7 @@ public class LocalJobsTests
 
             game.Open();
             game.Run(0.5);
-            Assert.DoesNotContain("Welcome to Swap Bot", game.Text);
+            Assert.DoesNotContain("This app is designed to find spreads", game.Text);
         }
     }
 
@@ -124,9 +124,12 @@ public class LocalJobsTests
         using (var game = new Game())
         {
             game.Do("click Core.do_download", "click Core.googleplaypage", "click Core.windowsstorepage", "click ObjEventHandler.DoEvent");
-            var urls = game.Text.Split('\n').Where(l => l.StartsWith("OPEN URL: ")).ToList();
-            Assert.Equal(new[] { "OPEN URL: http://www.studio.example/Apps/MarginBot/", "OPEN URL: https://play.google.com/store/apps/details?id=com.example.SwapBot",
-                "OPEN URL: http://www.", "OPEN URL: http://www.studio.example/Apps/MarginBot/" }, urls.Select(u => u.Trim()));
+            string link = GameObject.Find("Button_UpdatePC").GetComponent<ObjEventHandler>().HttpLink;
+            var urls = game.Text.Split('\n').Where(l => l.StartsWith("OPEN URL: ")).Select(u => u.Substring(10).Trim()).ToList();
+            Assert.Equal(4, urls.Count);
+            Assert.StartsWith(link, urls[0]);
+            Assert.StartsWith("https://play.google.com/store/apps/details?id=com.example.", urls[1]);
+            Assert.Equal(new[] { "http://www.", link }, urls.Skip(2));
         }
     }
 

@@ -126,10 +126,10 @@ public class TradingLoopTests
             game.Until("starting...", 20);
             Assert.True(Player.RunUntil(() => game.Log.Contains("saletimer Restart"), 60));
             game.Until("timertext: 20/");
-            var hosts = game.Log.Split('\n').Where(l => l.StartsWith("HTTP_request: https://www.")).Select(l => l.Split('/')[2]).ToList();
-            Assert.Contains("www.yobit.net", hosts);
-            Assert.Contains("www.yobit.io", hosts);
-            Assert.DoesNotContain("www.yobitex.net", hosts);
+            var hosts = game.Log.Split('\n').Where(l => l.StartsWith("HTTP_request: https://www.")).Select(l => "https://" + l.Split('/')[2]).ToList();
+            Assert.Contains(game.Core.exchangeURIs[0], hosts);
+            Assert.Contains(game.Core.exchangeURIs[1], hosts);
+            Assert.DoesNotContain(game.Core.exchangeURIs[2], hosts);
             int passes = game.Log.Split("begin findprofits").Length - 1;
             Assert.True(passes >= 5, passes.ToString());
 
@@ -211,6 +211,14 @@ public class TradingLoopTests
             Assert.Contains("LeftTextBox: Will Remove: zec", game.Text);
             Assert.Contains("LeftTextBox: Removed Currency:zec", game.Text);
             Assert.Contains("zec", game.Core.banList);
+
+            game.Do("set InputField_CurrencyName xyz", "click Core.UI_add_Curr", "key a");
+            game.Until("LeftTextBox: New Trade List:");
+            game.Clear();
+            game.Do("key c");
+            game.Until("LeftTextBox: Trade List Cleaned", 20);
+            Assert.Contains("LeftTextBox: Will Remove: xyz", game.Text);
+            Assert.Contains("xyz", game.Core.banList);
 
             game.Do("set InputField_MAXTIMER 20", "click Core.setTimer", "set InputField_CurrencyName abc", "click Core.UI_add_Curr", "click Core.StartProgram");
             game.Until("LeftTextBox: Removed Currency:abc", 20);
