@@ -212,9 +212,9 @@ public class TradingLoopTests
             Assert.Contains("LeftTextBox: Removed Currency:zec", game.Text);
             Assert.Contains("zec", game.Core.banList);
 
+            game.Clear();
             game.Do("set InputField_CurrencyName xyz", "click Core.UI_add_Curr", "key a");
             game.Until("LeftTextBox: New Trade List:");
-            game.Clear();
             game.Do("key c");
             game.Until("LeftTextBox: Trade List Cleaned", 20);
             Assert.Contains("LeftTextBox: Will Remove: xyz", game.Text);
