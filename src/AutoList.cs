@@ -24,13 +24,13 @@ public class AutoList : MonoBehaviour
     {
         listField = GameObject.Find("InputField_TradeLength").GetComponent<InputField>();
         maxlistField = GameObject.Find("InputField_TradeLengthMax").GetComponent<InputField>();
-        // The saved max count is only read when an amount was saved too, because both are stored
-        // together in changelists.
+        // Each saved value is read on its own, since changelists saves one without the other when
+        // a field is empty.
         if (PlayerPrefs.HasKey("curramount"))
         {
             curramount = PlayerPrefs.GetInt("curramount");
-            currcount = PlayerPrefs.GetInt("currcount", currcount);
         }
+        currcount = PlayerPrefs.GetInt("currcount", currcount);
         maxlistField.text = currcount.ToString();
         listField.text = curramount.ToString();
         
@@ -164,9 +164,8 @@ public class AutoList : MonoBehaviour
             }
         }
 
-        // Both full counts are reserved against currcount even when reserves are off or entries
-        // were banned or duplicated.
-        int useramounts = core.User_TradeList.Count + core.Reserves.Count;
+        // The user coins and reserves just taken are reserved against currcount.
+        int useramounts = profitCount.Count;
         Dictionary<string, string> sorted = new Dictionary<string, string>();
         string changes = "";
         if (core.autotradeTick.isOn)
@@ -209,7 +208,7 @@ public class AutoList : MonoBehaviour
                         string[] split3 = item.Split('\n');
 
                         int offset = 0;
-                        split3[0].Trim();
+                        split3[0] = split3[0].Trim();
                         // A blank first line moves every field index down by one.
                         if ((split3[0] == " ") || (split3[0] == "") || (split3[0] == null))
                         {
@@ -259,8 +258,8 @@ public class AutoList : MonoBehaviour
                                 {
                                     // The limit is checked before adding. With 10 user coins, 5
                                     // reserves and currcount 50, adds are allowed while sorter
-                                    // holds 35 or fewer, so it can reach 36.
-                                    if (sorter.Count + useramounts <= currcount)
+                                    // holds fewer than 35, so it can reach 35.
+                                    if (sorter.Count + useramounts < currcount)
                                     {
                                         if (pass == false)
                                         {

@@ -58,13 +58,11 @@ public partial class Core : MonoBehaviour
             tmp2 = tmp2.Trim();
             if (tmp2.Contains("}"))
             {
-                // string.Replace returns a new string, and the result is not assigned here, so
-                // tmp2 keeps any braces or quotes.
-                tmp2.Replace("}", "");
+                tmp2 = tmp2.Replace("}", "");
             }
             if (tmp2.Contains("\""))
             {
-                tmp2.Replace("\"", "");
+                tmp2 = tmp2.Replace("\"", "");
             }
             Debug.Log("removing: " + tmp2 + " ");
 
@@ -99,7 +97,7 @@ public partial class Core : MonoBehaviour
             Debug.Log(" banList add " + tmp2);
             lefttext.text = "Removed Currency:" + tmp2 + "\n" + lefttext.text;
 
-            invalidCoins.Remove(tmp2);
+            invalidCoins.Remove(s);
             Debug.Log("removed:" + tmp2 + " currency key");
         }
     }
@@ -252,16 +250,21 @@ public partial class Core : MonoBehaviour
     // get currency minimum values
     private IEnumerator get_minInfo(bool download)
     {
+        string web = null;
         if (download)
         { 
             lefttext.text = "Downloading Minimum Purchase Total List\n" + lefttext.text;
-            yield return StartCoroutine(downloadMinInfo());
+            var fresh = new CoroutineWithData(this, downloadMinInfo());
+            yield return fresh.coroutine;
+            web = fresh.result as string;
         }
         lefttext.text = "Creating Minimum Purchase Total List\n" + lefttext.text;
-        // Always parses the bundled Resources asset, even right after a download. The download
-        // writes to a file under Assets, and at runtime this asset only changes if it is
-        // reimported.
-        string web = ((TextAsset)Resources.Load("minInfo", typeof(TextAsset))).text;
+        // Parses the freshly downloaded list. Without one, or when the download failed, it parses
+        // the bundled Resources asset, which at runtime only changes if it is reimported.
+        if (web == null)
+        {
+            web = ((TextAsset)Resources.Load("minInfo", typeof(TextAsset))).text;
+        }
         web = web.Replace("\"", "");
         web = web.Replace("{","");
        
@@ -286,12 +289,8 @@ public partial class Core : MonoBehaviour
             float min_amount = float.Parse(tmp[3].Split(':')[1]);
             float min_total = float.Parse(tmp[4].Split(':')[1]);
             float[] modifier = new float[] { min_price, max_price, min_amount, min_total };
-            // The first definition of a pair wins, so duplicate pairs later in the text are
-            // ignored.
-            if (!minimumOrder.ContainsKey(Currency))
-            {
-                minimumOrder.Add(Currency, modifier);
-            }
+            // A pair's limits are replaced by the ones just parsed, including a placeholder.
+            minimumOrder[Currency] = modifier;
 
         }
         lefttext.text = "Minimum Purchase List Loaded\n" + lefttext.text;
@@ -311,22 +310,27 @@ public partial class Core : MonoBehaviour
 
             Debug.Log(min.downloadHandler.text);
             mintotal = min.downloadHandler.text;
+            // A failed request yields no list, so the caller keeps to the bundled one.
+            if (min.isNetworkError || min.isHttpError)
+            {
+                lefttext.text = min.error + "\n" + lefttext.text;
+                yield break;
+            }
         }
         lefttext.text = mintotal + "\n" + lefttext.text;
-        // Opens the file in append mode, so each download adds another copy of the response
-        // instead of replacing it.
-        StreamWriter writer = new StreamWriter(path, true);
+        // Replaces the file with the latest response.
+        StreamWriter writer = new StreamWriter(path, false);
         writer.WriteLine(mintotal);
         writer.Close();
-        yield return "done";
+        yield return mintotal;
     }
 
     // test file output
     private IEnumerator TestFileOutput(string path)
     {
         StreamReader reader = new StreamReader(path);
-        Debug.Log(reader.ReadToEnd());
         string web = reader.ReadToEnd();
+        Debug.Log(web);
         reader.Close();
         yield return web;
     }

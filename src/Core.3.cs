@@ -217,8 +217,8 @@ public partial class Core : MonoBehaviour
             }
             if (_)
             {
-                // float.Parse follows the current culture, and it throws on text that is not
-                // numeric.
+                // float.Parse follows the current culture, set to the invariant one at start, and
+                // it throws on text that is not numeric.
                 float currency = float.Parse(items[1]);
                 if (baseRates.ContainsKey(item))
                 {
@@ -248,7 +248,7 @@ public partial class Core : MonoBehaviour
                 bool _ = false;
                 foreach (string cx in mainCoins)
                 {
-                    if (name == cx)
+                    if (temp[0] == cx)
                     {
                         _ = true;
                     }

@@ -507,12 +507,12 @@ public partial class Core : MonoBehaviour
                 }
                 
                 // When the bids can take more coin than will be bought, the bids are walked until
-                // their quantity first exceeds the buy quantity. The excess is then taken off the
-                // last bid counted, and the sell total is recomputed up to and including that bid.
+                // their quantity first exceeds the buy quantity. The walked quantity's excess is then
+                // taken off the last bid counted, and the sell total is recomputed up to and
+                // including that bid.
                 if (highestBidDownQTY > sortBuyTotalQTY && !cryptoascensionmodeenabled)
                 {
                     Debug.Log("Adjusting BuyOrdersQTY");
-                    float excessvalsell = highestBidDownQTY - sortBuyTotalQTY;
                     highestBidDownQTY = 0f;
                     string sortbaselowestkey = "";
                     foreach (KeyValuePair<string, float[]> value_d in bidsDOWN)
@@ -528,7 +528,7 @@ public partial class Core : MonoBehaviour
                     }
                     if(sortbaselowestkey != "")
                     {
-                        bidsDOWN[sortbaselowestkey][1] -= excessvalsell;
+                        bidsDOWN[sortbaselowestkey][1] -= highestBidDownQTY - sortBuyTotalQTY;
                     }
 
                     //sell recalculation:
@@ -706,9 +706,7 @@ public partial class Core : MonoBehaviour
                                 lefttext.text = "ADD MORE " + tradingpair_right + "\n" + lefttext.text;
                                 righttext.text = "ADD MORE " + tradingpair_right + "\n" + righttext.text;
                                 Debug.Log("ADD MORE " + tradingpair_right);
-                                // Unlike the earlier checks, this branch tests transfersTick for
-                                // null instead of transfersTick.isOn.
-                                if(profitPerc > 0.61f && transfersTick != null)
+                                if(profitPerc > 0.61f && transfersTick.isOn)
                                 {
                                     if (BlockROM.isOn || BlockAllTrades.isOn)
                                     {
@@ -741,21 +739,17 @@ public partial class Core : MonoBehaviour
                 //Start Buying until order is finished and move on
                 string[] __method2 = new string[] { "method", "pair", "type", "rate", "amount" };
                 float totalbuyqty = 0f;
-                float totalexecuted_buy_qty = 0f;
                 float totalexecuted_buy_ONLYqty = 0f;
 
                 // Every surviving ask level is posted as its own buy at that level's rate and
                 // size. A level whose rate*qty is under the minimum total is not posted, and its
-                // rate and quantity are added to the next level's.
+                // quantity is added to the next level's, which is bought at that higher rate.
                 foreach (KeyValuePair<string, float[]> value_d in bidsUP)
                 {
-                    value_d.Value[0] += totalexecuted_buy_qty;
                     value_d.Value[1] += totalexecuted_buy_ONLYqty;
 
-                    // The carry stores the skipped level's rate and qty, so the next level's rate
-                    // and quantity both increase.
-                    if(value_d.Value[0] * value_d.Value[1] < myminimumOrder[3]) { totalexecuted_buy_qty = value_d.Value[0]; totalexecuted_buy_ONLYqty = value_d.Value[1];
-                    continue; } else { totalexecuted_buy_qty = 0f; totalexecuted_buy_ONLYqty = 0f; }
+                    if(value_d.Value[0] * value_d.Value[1] < myminimumOrder[3]) { totalexecuted_buy_ONLYqty = value_d.Value[1];
+                    continue; } else { totalexecuted_buy_ONLYqty = 0f; }
 
                     string[] __param2 = new string[] { "Trade", tradingpair_left + "_" + tradingpair_right, "buy", value_d.Value[0].ToString(), value_d.Value[1].ToString()};
                     CoroutineWithData getposttrade = new CoroutineWithData(this, APICALL(__method2, __param2));
@@ -928,7 +922,8 @@ public partial class Core : MonoBehaviour
                         _sellorderid = _sellorderid.Replace("order_id:", "");
                         CoroutineWithData getsellchecker = new CoroutineWithData(this, timerSellReserves(_sellorderid));
                         yield return getsellchecker.coroutine;
-                        string _soldqty = getsellchecker.result as string;
+                        // With no result the order's fill is unknown, so all of it goes to reserves.
+                        string _soldqty = getsellchecker.result as string ?? "0";
                         righttext.text = "result: " + _soldqty + "\n" + righttext.text;
 
                         float _unsoldqty = float.Parse(rateSellOrder) - float.Parse(_soldqty);
@@ -938,7 +933,7 @@ public partial class Core : MonoBehaviour
                         if (!_sellresult.Contains("funds:"))
                         {
                             balances[tradingpair_left] -= float.Parse(_soldqty);
-                            balances[base_right] += float.Parse(_soldqty) * float.Parse(rateBuyOrder) - float.Parse(_soldqty) * float.Parse(rateBuyOrder) * 0.002f;
+                            balances[base_right] = (balances.ContainsKey(base_right) ? balances[base_right] : 0f) + float.Parse(_soldqty) * float.Parse(rateBuyOrder) - float.Parse(_soldqty) * float.Parse(rateBuyOrder) * 0.002f;
                         }
                         if (_unsoldqty > 0f)
                         {

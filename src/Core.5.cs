@@ -78,9 +78,8 @@ public partial class Core : MonoBehaviour
 		}
 
 		Dictionary<string, float> higher_currencies = new Dictionary<string, float>();
-		// Ordered by descending currencyValues, so the first entry added to higher_currencies is
-		// the source used when cur_return is empty. Insertion order of a Dictionary is relied on
-		// by ElementAt(0) below.
+		// Each held main coin is valued in currencyValues, and the one whose holding is worth the
+		// most is the source used when cur_return is empty.
 		foreach (KeyValuePair<string, float> entry in baseRates.OrderBy(a => -a.Value))
 		{
 			float value = 0;
@@ -105,7 +104,7 @@ public partial class Core : MonoBehaviour
 			yield return "0"; yield break;
 		}
 
-		string cur_return_full = higher_currencies.Keys.ElementAt(0);
+		string cur_return_full = higher_currencies.OrderBy(a => -a.Value).ElementAt(0).Key;
 		string[] post_data = new string[0];
 
 		float cur_return_amount = 0;
@@ -174,7 +173,7 @@ public partial class Core : MonoBehaviour
 				float qty_rate = rates[cur_return_full + "_" + cur_wanted][0];
 				// Here amount is converted into units of the source currency using the sell rate,
 				// and is then capped at the source balance.
-				amount *= qty_rate;
+				amount /= qty_rate;
 				if ((amount * qty_rate) < cur_return_amount)
 				{
 					amount = cur_return_amount / qty_rate;

@@ -139,10 +139,10 @@ public partial class Core : MonoBehaviour{
 							string returned = sellRequest.result as string;
 							Debug.Log(returned);
 
-							// Compared as an exact string. The local balance drops by 1e-8, so a
-							// later pass asks for a slightly smaller amount.
+							// Compared as an exact string. The local balance drops by 1e-8, and by at
+							// least one step of the float, so a later pass asks for a smaller amount.
 							if(returned == "{\"success\":0,\"error\":\"Insufficient funds in wallet of the first currency of the pair\"}"){
-								balances[item.Key] -= 0.00000001f;
+								balances[item.Key] = MathF.BitDecrement(balances[item.Key] - 0.00000001f);
 							}else if (returned == null) {
 								righttext.text = "Returned NULL " + returned + "\n" + righttext.text;
 							}else if (returned.Contains("error")) {
@@ -207,7 +207,7 @@ public partial class Core : MonoBehaviour{
 										// adjusted locally from the filled amount and the rate.
 										if (!returned.Contains("funds:")){
 											balances[item.Key] -= float.Parse(waitforreturned);
-											balances[pair] += float.Parse(waitforreturned) * float.Parse(sellRATE);
+											balances[pair] = (balances.ContainsKey(pair) ? balances[pair] : 0f) + float.Parse(waitforreturned) * float.Parse(sellRATE);
 										}
 
 
@@ -495,7 +495,7 @@ public partial class Core : MonoBehaviour{
         }
 		foreach(string item in mainCoins){
 			if(item != h){
-				if (balances.ContainsKey(item) && baseRates.ContainsKey(item)){
+				if (balances.ContainsKey(item) && baseRates.ContainsKey(item) && !storedValues.ContainsKey(item + "_"+h)){
 					balToEth += balances[item] * baseRates[item];
 
 					string hold = (balances[item] * baseRates[item]).ToString();

@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
+using System.Globalization;
 public partial class Core : MonoBehaviour{
     private int _drawcount;
     private int nonce;
@@ -69,6 +70,8 @@ public partial class Core : MonoBehaviour{
     private string exc;
     int loopval;
     void OnEnable(){
+        // The exchange's numbers use a dot, so they are read and written in the invariant culture.
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         StartCoroutine(DoAwake());
     }
     /// <summary>
@@ -302,9 +305,9 @@ public partial class Core : MonoBehaviour{
         excNUM += 1;
         // Each switch restarts the per-endpoint draw counter at zero.
         _drawcount = 0;
-        // The wrap test is against Length - 1, so excNUM runs from 0 up to Length - 2 and then
-        // returns to 0; with a three-entry array the order is 0, 1, 0, 1.
-        if (excNUM >= exchangeURIs.Length - 1){
+        // excNUM runs through every entry and then returns to 0; with a three-entry array the
+        // order is 0, 1, 2, 0.
+        if (excNUM >= exchangeURIs.Length){
             excNUM = 0;
         }
     }

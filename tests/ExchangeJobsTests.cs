@@ -106,9 +106,8 @@ public class ExchangeJobsTests
             game.Do("key q", "key i");
             game.Until("LeftTextBox: Minimum Purchase List Loaded");
             Assert.Contains("Downloading Minimum Purchase Total List", game.Text);
-            var lines = File.ReadAllLines(Path.Combine(game.Dir, "Assets", "Resources", "minInfo.txt"));
-            Assert.Equal(2, lines.Length);
-            Assert.Contains("\"ltc_btc\":{\"decimal_places\":8,\"min_price\":0.00000001", lines[1]);
+            var line = Assert.Single(File.ReadAllLines(Path.Combine(game.Dir, "Assets", "Resources", "minInfo.txt")));
+            Assert.Contains("\"ltc_btc\":{\"decimal_places\":8,\"min_price\":0.00000001", line);
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -59,6 +60,23 @@ public class TradingLoopTests
     }
 
     [Fact]
+    public void Book_levels_under_the_minimum_total_are_bought_at_the_next_rate_and_the_sell_total_counts_the_bought_quantity()
+    {
+        using (var game = new Game(exchange: true, setup: x =>
+        {
+            x.Pairs["ltc_btc"].Asks.Insert(0, new[] { 0.0029m, 0.01m });
+            x.Pairs["ltc_eth"].Bids.Insert(0, new[] { 0.0616m, 0.001m });
+        }))
+        {
+            ExchangeJobsTests.StartWithSavedKey(game, MaxAmount, "click Core.ChangeMaxAmount");
+            game.Until("RightTextBox: Remains: 0", 30);
+            var buy = Orders(game, "ltc_btc").Single();
+            Assert.Equal((0.003m, 1.01m, 1), (buy.Rate, buy.StartAmount, buy.Status));
+            Assert.Contains("RightTextBox: SELL ltc_eth at 0.0615 X 2.001qty = 0.062115", game.Text);
+        }
+    }
+
+    [Fact]
     public void A_sell_that_only_partly_fills_is_waited_on_cancelled_and_the_rest_goes_to_reserves()
     {
         using (var game = new Game(exchange: true))
@@ -106,6 +124,21 @@ public class TradingLoopTests
     }
 
     [Fact]
+    public void A_reserve_sell_refused_for_lack_of_funds_asks_for_less_on_the_next_pass()
+    {
+        using (var game = new Game(exchange: true))
+        {
+            Reserve(game, 1.23456789m, "62", remove: false);
+            game.Until("RightTextBox: ltc_btc Profit too low", 30);
+            game.Exchange.Funds["ltc"] = 1.2345677m;
+            game.Exchange.Pairs["ltc_btc"].Bids[0][0] = 0.0033m;
+            game.Until("Insufficient funds in wallet of the first currency of the pair", 30);
+            game.Until("LeftTextBox: Reserves removed ltc", 30);
+            Assert.Equal(1.2345676m, Orders(game, "ltc_btc").Single().StartAmount);
+        }
+    }
+
+    [Fact]
     public void A_reserve_is_not_sold_when_its_bid_beats_its_price_by_less_than_0_4_percent()
     {
         using (var game = new Game(exchange: true))
@@ -114,6 +147,49 @@ public class TradingLoopTests
             game.Until("RightTextBox: ltc_btc Profit too low 0.3", 30);
             game.Until("End Reserves");
             Assert.Empty(Orders(game, "ltc_btc"));
+        }
+    }
+
+    [Fact]
+    public void Minimum_totals_downloaded_with_key_i_replace_the_bundled_ones()
+    {
+        using (var game = new Game(exchange: true, setup: x => x.Pairs["ltc_btc"].MinTotal = 0.01m))
+        {
+            ExchangeJobsTests.StartWithSavedKey(game, MaxAmount, "click Core.ChangeMaxAmount");
+            game.Until("LeftTextBox: Minimum Purchase List Loaded");
+            game.Clear();
+            game.Do("key q", "key i");
+            game.Until("LeftTextBox: Minimum Purchase List Loaded");
+            game.Until("BUYING total is below the MINIMUM buy total", 30);
+            game.Until("End Trades");
+            Assert.Empty(Orders(game, "ltc_btc"));
+        }
+    }
+
+    [Fact]
+    public void Under_a_comma_decimal_culture_the_exchange_s_numbers_are_still_read()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            using (var game = new Game(exchange: true, setup: x => x.Pairs["trx_btc"].Volume = 700.5m))
+            {
+                game.Until("POPUP: You need to enter API Key");
+                game.Do(ExchangeJobsTests.Key, ExchangeJobsTests.Secret, "key q", "key a");
+                game.Until("LeftTextBox: New Trade List:");
+                Assert.Equal(new[] { "ltc", "trx", "zec" }, game.Core.TradeList);
+                game.Do("click Core.StopProgram", "key p");
+                game.Until("Pre Trades");
+                Assert.Contains("doge = 0.1 usd", game.Text);
+                Assert.Contains("RightTextBox: BUY ltc_btc > SELL ltc_eth 2.4390242%", game.Text);
+            }
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
         }
     }
 
@@ -127,9 +203,7 @@ public class TradingLoopTests
             Assert.True(Player.RunUntil(() => game.Log.Contains("saletimer Restart"), 60));
             game.Until("timertext: 20/");
             var hosts = game.Log.Split('\n').Where(l => l.StartsWith("HTTP_request: https://www.")).Select(l => "https://" + l.Split('/')[2]).ToList();
-            Assert.Contains(game.Core.exchangeURIs[0], hosts);
-            Assert.Contains(game.Core.exchangeURIs[1], hosts);
-            Assert.DoesNotContain(game.Core.exchangeURIs[2], hosts);
+            Assert.Equal(game.Core.exchangeURIs.OrderBy(h => h), hosts.Distinct().OrderBy(h => h));
             int passes = game.Log.Split("begin findprofits").Length - 1;
             Assert.True(passes >= 5, passes.ToString());
 
@@ -157,13 +231,14 @@ public class TradingLoopTests
     [Fact]
     public void A_short_base_coin_is_bought_from_the_heaviest_wallet_when_transfers_are_on()
     {
-        using (var game = new Game(exchange: true, setup: x => x.Funds["btc"] = 0))
+        using (var game = new Game(exchange: true, setup: x => { x.Funds["btc"] = 0; x.Funds["eth"] = 0.01m; x.Pairs["doge_btc"].Bids[0][1] = 1000; }))
         {
             ExchangeJobsTests.StartWithSavedKey(game, MaxAmount, "click Core.ChangeMaxAmount", "toggle Toggle_AllowTransfers on");
-            Assert.True(Player.RunUntil(() => Orders(game, "eth_btc").Length == 1, 30));
-            var transfer = Orders(game, "eth_btc").Single();
-            Assert.Equal(("sell", 0.05m, 1), (transfer.Type, transfer.Rate, transfer.Status));
-            Assert.Equal(0.002004m, transfer.StartAmount);
+            Assert.True(Player.RunUntil(() => Orders(game, "doge_btc").Length >= 1, 30));
+            Assert.Empty(Orders(game, "eth_btc"));
+            var transfer = Orders(game, "doge_btc")[0];
+            Assert.Equal(("sell", 0.000005m, 1), (transfer.Type, transfer.Rate, transfer.Status));
+            Assert.Equal(0.003m / 0.000005m * 1.002m, transfer.StartAmount, 3);
             Assert.True(game.Exchange.Funds["btc"] > 0);
         }
     }
