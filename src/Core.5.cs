@@ -241,8 +241,9 @@ public partial class Core : MonoBehaviour
 			righttext.text = "Can't Sell Back, "+data + "\n" + righttext.text;
 			yield return "0";yield break;
 		}
-		// When the reply contains "funds:", balances are refreshed from it before parsing.
-		if (data.Contains("funds:")) {
+		// When the reply, without its quotes, contains "funds:", balances are refreshed from it before
+		// parsing.
+		if (data.Replace("\"", "").Contains("funds:")) {
 			string fund_string = data.Replace("\"", "");
 			SortFunds(fund_string);
 		}

@@ -239,7 +239,7 @@ public class TradingLoopTests
             var transfer = Orders(game, "doge_btc")[0];
             Assert.Equal(("sell", 0.000005m, 1), (transfer.Type, transfer.Rate, transfer.Status));
             Assert.Equal(0.003m / 0.000005m * 1.002m, transfer.StartAmount, 3);
-            Assert.True(game.Exchange.Funds["btc"] > 0);
+            Assert.True(Player.RunUntil(() => Orders(game, "ltc_btc").Length == 1, 30));
         }
     }
 
