@@ -212,9 +212,9 @@ public partial class Core : MonoBehaviour{
 
 
 
-										// Compared as strings, so "1.50" against "1.5" counts as a
-										// partial sale.
-										if (waitforreturned != sellAMOUNT && waitforreturned != "0"){
+										// Compared as numbers, so "1.50" against "1.5" counts as a
+										// full sale.
+										if (float.Parse(waitforreturned) != float.Parse(sellAMOUNT) && waitforreturned != "0"){
 											righttext.text = waitforreturned + "\n" + righttext.text;
 
 											Debug.Log("Reserves Sold " + waitforreturned + " " + item.Key + "_" + pair + " for " + sellRATE +" + "+(float.Parse(sellRATE) * float.Parse(waitforreturned)) +" "+profitGain + "%");
@@ -224,7 +224,7 @@ public partial class Core : MonoBehaviour{
 										}else if (waitforreturned == "0"){
 											Debug.Log("WaitForOrder Returned 0");
 											LogTrade("Reserves Failed to Sell (Reserves) " + sellAMOUNT +" "+ item.Key + "_"+pair, false);
-										}else if (waitforreturned == sellAMOUNT && waitforreturned != "0"){
+										}else if (float.Parse(waitforreturned) == float.Parse(sellAMOUNT) && waitforreturned != "0"){
 											righttext.text = waitforreturned + "\n" + righttext.text;
 
 											LogTrade("Reserves Sold All " + sellAMOUNT + " " + item.Key + "_" + pair + " for " + sellRATE + " + " + (float.Parse(sellRATE) * float.Parse(waitforreturned)) + " " + profitGain + "%", true);
