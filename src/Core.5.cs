@@ -80,7 +80,7 @@ public partial class Core : MonoBehaviour
 		Dictionary<string, float> higher_currencies = new Dictionary<string, float>();
 		// Each held main coin is valued in currencyValues, and the one whose holding is worth the
 		// most is the source used when cur_return is empty.
-		foreach (KeyValuePair<string, float> entry in baseRates.OrderBy(a => -a.Value))
+		foreach (KeyValuePair<string, float> entry in baseRates)
 		{
 			float value = 0;
 
@@ -243,8 +243,8 @@ public partial class Core : MonoBehaviour
 		}
 		// When the reply, without its quotes, contains "funds:", balances are refreshed from it before
 		// parsing.
-		if (data.Replace("\"", "").Contains("funds:")) {
-			string fund_string = data.Replace("\"", "");
+		string fund_string = data.Replace("\"", "");
+		if (fund_string.Contains("funds:")) {
 			SortFunds(fund_string);
 		}
 		data = StripAll(data, new string[] { "\"", "{", "}" }); Debug.Log(data);
